@@ -1,0 +1,104 @@
+/*
+ * Wraps one native receive object whose parameters live in unmanaged memory behind m_pCobParam,
+ * and raises received data as either an object event or a flat event of id, length and eight
+ * bytes. Both events are raised through helpers that copy the delegate first. Explicit disposal
+ * goes through ManagedFree, while the finalizer-style path (disposing false) uses SafeFree, which
+ * releases the native block and the delegate handle.
+ */
+using System;
+using System.Runtime.InteropServices;
+
+namespace CANopenDotNET
+{
+    public partial class cCOB : IDisposable
+    {
+        private unsafe delegate tCopKernel DelegateCobCallback(byte InstanceHandle, tCobParam* pCobParam, uint Event_p);
+        public event EventReceivedHandler EventReceived;
+        protected unsafe void raise_EventReceived(cCOB value0, Object value1)
+        {
+            // Copying the event to a local first means a subscriber removed on another thread
+            // between the check and the call cannot cause a null call.
+            EventReceivedHandler handler = EventReceived;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+        public delegate void EventReceivedHandler(cCOB pSender_p, Object pObject_p);
+        public event EventReceivedHandlerLabview EventReceivedLabview;
+        protected unsafe void raise_EventReceivedLabview(int value0, int value1, byte value2, byte value3, byte value4, byte value5, byte value6, byte value7, byte value8, byte value9)
+        {
+            EventReceivedHandlerLabview handler = EventReceivedLabview;
+            if (handler != null)
+            {
+                handler(value0, value1, value2, value3, value4, value5, value6, value7, value8, value9);
+            }
+        }
+        public unsafe int CobId
+        {
+            get
+            {
+                // Reads only the first 16 bits of the native parameter block as unsigned, so the
+                // result is always between 0 and 65535 even though the property is int.
+                int result = *((ushort*)m_pCobParam);
+
+                return result;
+            }
+        }
+        public delegate void EventReceivedHandlerLabview(int cobid, int dlc, byte data0, byte data1, byte data2, byte data3, byte data4, byte data5, byte data6, byte data7);
+        public int Time
+        {
+            get
+            {
+                int result = m_dwTime;
+
+                return result;
+            }
+        }
+        protected cCANopen m_Instance;
+        protected unsafe tCobParam* m_pCobParam;
+        protected Object m_pObject;
+        protected int m_dwTime;
+        private DelegateCobCallback m_delegateCobCallback;
+        private GCHandle m_gchDelegate;
+        /// <summary>
+        /// Each release is guarded and the pointer is set back to null, so calling this twice
+        /// neither frees the block twice nor frees an unallocated handle.
+        /// </summary>
+        private unsafe void SafeFree()
+        {
+            if (m_pCobParam != null)
+            {
+                IntPtr pParam = new IntPtr((void*)(m_pCobParam));
+                Marshal.FreeHGlobal(pParam);
+                m_pCobParam = null;
+            }
+            if (m_gchDelegate.IsAllocated)
+            {
+                m_gchDelegate.Free();
+            }
+            m_Instance = null;
+        }
+        /// <summary>
+        /// This attribute lets the method catch corrupted-state exceptions, which .NET 4 otherwise
+        /// does not deliver to managed catch blocks.
+        /// </summary>
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                ManagedFree();
+            }
+            else
+            {
+                SafeFree();
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

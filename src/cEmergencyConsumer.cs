@@ -1,0 +1,44 @@
+/*
+ * Delivers emergency messages received from other nodes as a managed event carrying the node id,
+ * error code, error register and user-code bytes. A native callback delegate and its GCHandle are
+ * held as fields. Explicit disposal runs ManagedFree, and the non-disposing path does nothing.
+ */
+using System;
+using System.Runtime.InteropServices;
+
+namespace CANopenDotNET
+{
+    public partial class cEmergencyConsumer : IDisposable
+    {
+        private unsafe delegate tCopKernel DelegateCcmEmccEventCallback(byte InstanceHandle, byte bNodeId_p, tEmcParam* pEmcParam_p);
+        public event EventEmergencyHandler EventEmergency;
+        /// <summary>
+        /// The delegate is copied to a local before the null check, so a subscriber removed
+        /// concurrently cannot cause a null call.
+        /// </summary>
+        protected unsafe void raise_EventEmergency(byte value0, short value1, byte value2, byte[] value3)
+        {
+            EventEmergencyHandler handler = EventEmergency;
+            if (handler != null)
+            {
+                handler(value0, value1, value2, value3);
+            }
+        }
+        public delegate void EventEmergencyHandler(byte bNodeId_p, short wErrorCode_p, byte bErrorReg_p, byte[] abUserCode_p);
+        protected cCANopen m_Instance;
+        private DelegateCcmEmccEventCallback m_delegateCcmEmccEventCallback;
+        private GCHandle m_gchDelegate;
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                ManagedFree();
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,80 @@
+/*
+ * Watches heartbeats from one remote node. The constructor stores the cCANopen instance and node
+ * id, then configures the expected heartbeat time. Heartbeat reports arrive through RaiseHeartbeat
+ * and are raised as EventHeartbeat together with that node id. Disposal turns monitoring off with
+ * Configure(0) and unregisters the node from the instance.
+ */
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+namespace CANopenDotNET
+{
+
+    public partial class cHeartbeatConsumer : IDisposable
+    {
+
+        public event cNMT.EventNmtSlaveHandler EventHeartbeat;
+
+        [SpecialName]
+        protected void raise_EventHeartbeat(
+            [MarshalAs(UnmanagedType.U1)] byte value0,
+            enumNMTErrorControlEvent value1,
+            enumNMTState value2)
+        {
+            cNMT.EventNmtSlaveHandler handler = EventHeartbeat;
+            if (handler != null)
+            {
+                handler(value0, value1, value2);
+            }
+        }
+        protected internal void RaiseHeartbeat(
+            enumNMTErrorControlEvent NmtmEvent_p,
+            enumNMTState NmtState_p)
+        {
+            // Adds the stored node id so subscribers learn which node the event and state belong
+            // to.
+            raise_EventHeartbeat(m_bNodeId, NmtmEvent_p, NmtState_p);
+        }
+
+        protected cCANopen m_Instance;
+        protected byte m_bNodeId;
+
+        private void DestroyInstance()
+        {
+            // Configure(0) runs first while m_Instance is still set. RemoveHeartbeatConsumer needs
+            // the instance too, so m_Instance is cleared last.
+            Configure(0);
+            m_Instance.RemoveHeartbeatConsumer(m_bNodeId);
+            m_Instance = null;
+        }
+        //Instance should be memorized
+        //  m_Instance is for internal use only!
+        //  m_bNodeId is for internal use only!
+        protected internal cHeartbeatConsumer(
+            cCANopen Instance_p,
+            [MarshalAs(UnmanagedType.U1)] byte bNodeId_p,
+            short wHeartbeatTime_p)
+        {
+            m_Instance = Instance_p;
+            // Both fields are set before Configure, so it runs with the instance and node id
+            // already in place.
+            m_bNodeId = bNodeId_p;
+            Configure(wHeartbeatTime_p);
+        }
+
+        #region "IDisposable Support"
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing_p)
+        {
+            if (Disposing_p)
+            {
+                DestroyInstance();
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,55 @@
+/*
+ * Holds the cCANopen instance used to produce this node's heartbeat. One constructor also sets the
+ * heartbeat time through Configure; the other leaves that for later calls. Disposal only drops the
+ * instance reference.
+ */
+using System;
+using System.Security.Permissions;
+using System.Runtime.InteropServices;
+namespace CANopenDotNET
+{
+
+    public partial class cHeartbeatProducer : IDisposable
+    {
+        protected cCANopen m_Instance;
+
+        private void DestroyInstance()
+        {
+            m_Instance = null;
+        }
+        //Instance should be memorized
+        //  m_Instance is for internal use only!
+        protected internal cHeartbeatProducer(
+            cCANopen Instance_p,
+            short wHeartbeatTime_p)
+        {
+            m_Instance = Instance_p;
+            // Configure runs after m_Instance is set.
+            Configure(wHeartbeatTime_p);
+        }
+        //Instance should be memorized
+        //  m_Instance is for internal use only!
+        protected internal cHeartbeatProducer(cCANopen Instance_p)
+        {
+            // No Configure call here, so the heartbeat time is left unchanged.
+            m_Instance = Instance_p;
+        }
+
+        #region "IDisposable Support"
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing_p)
+        {
+            if (Disposing_p)
+            {
+                DestroyInstance();
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        #endregion
+
+    }
+
+}

@@ -1,0 +1,92 @@
+namespace CANopenDotNET
+{
+	using System.Runtime.CompilerServices;
+	using System.Runtime.ExceptionServices;
+	using System.Runtime.InteropServices;
+
+	/// <summary>
+	/// The NMT Master, see CiA DSP-302-2-1.0.
+	/// </summary>
+	public partial class cNMTMaster : cNMT
+	{
+		/// <summary>
+		/// Event that is raised when a <c>NMT slave</c> reports an error.
+		/// </summary>
+		/// <param name="NodeId_p">the NodeId of the reporting <c>NMT slave</c></param>
+		/// <param name="ErrCtrlEvent_p">the <c>NMT slave</c>s ErrCtrlEvent</param>
+		/// <param name="NmtState_p">the <c>NMT state</c> of the reporting <c>NMT slave</c></param>
+		public event EventNmtSlaveHandler EventNmtSlave;
+
+		// This delegate is used for the NMTMCbEventCb-callback
+		private delegate tCopKernel DelegateCcmNmtmEventCallback(byte InstanceHandle, byte bNodeId_p, uint ErrCtrlEvent_p);
+
+		// This function causes the <c>EventNmtSlave</c>-event to be raised.
+		protected void raise_EventNmtSlave(byte value0, enumNMTErrorControlEvent value1, enumNMTState value2)
+		{
+			EventNmtSlaveHandler ev = null;
+			ev = EventNmtSlave;
+			if (ev != null)
+			{
+				ev(value0, value1, value2);
+			}
+		}
+
+		// This variable ensures, that the delegate to be created only once and
+		// keep the same handle throughout the lifetime of the cNMTMaster object.
+		private DelegateCcmNmtmEventCallback m_delegateCcmNmtmEventCallback;
+		private GCHandle m_gchDelegate;
+
+		/// <summary>
+		/// This function initializes the NMT Master object.
+		/// </summary>
+		/// <param name="Instance_p">a valid cCANopen object handle</param>
+		protected internal cNMTMaster(cCANopen Instance_p) : base(Instance_p)
+		{
+			bool bInitFinished = false;
+
+			try
+			{
+				// create delegate and save the unique pointer
+				m_delegateCcmNmtmEventCallback = this.NmtmEventCallback;
+				GCHandle hDelegate = GCHandle.Alloc(m_delegateCcmNmtmEventCallback);
+				m_gchDelegate = hDelegate;
+				bInitFinished = true;
+			}
+			finally
+			{
+				// Failed to initialize -> Release ressources.
+				if (bInitFinished == false)
+				{
+					base.Dispose(true);
+				}
+			}
+		}
+
+		/// <summary>
+		/// This function releases all resources of the NMT Master object.
+		/// </summary>
+		/// <param name="A_0">if set to <c>true</c> [A_0] explicit release, else garbage collector called.</param>
+		[HandleProcessCorruptedStateExceptions()]
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		{
+			if (A_0 == true)
+			{
+				try
+				{
+					// free managed resources on explicit release
+					// otherwise the referenced cCanopen-object (which holds this object) might already be deatroyed
+					ClearMembers();
+				}
+				finally
+				{
+					// free unmanaged resources
+					base.Dispose(true);
+				}
+			}
+			else
+			{
+				base.Dispose(false);
+			}
+		}
+	}
+}
