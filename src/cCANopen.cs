@@ -788,7 +788,7 @@ namespace CANopenDotNET
 		/// <summary>
 		/// List of heartbeat consumer objects that have been created by this instance.
 		/// </summary>
-		protected Hashtable m_htHeartbeatConsumer;
+		protected Hashtable m_htHeartbeatConsumer = new Hashtable();
 
 		/// <summary>
 		/// Identity Object.
@@ -880,6 +880,139 @@ namespace CANopenDotNET
 			Monitor.Exit(m_htHeartbeatConsumer);
 		}
 		
+		/// <summary>
+		/// Starts the CANopen stack for this instance with the configured node-ID, baud rate,
+		/// master flag and identity, and hands it the callbacks.
+		/// </summary>
+		protected internal unsafe void InitializeStack()
+		{
+			tCcmInitParam InitParam = new tCcmInitParam();
+			tIdentParam Identity = (m_pIdentity != null) ? (tIdentParam)m_pIdentity : new tIdentParam();
+			cNMT pNMT = GetNMT();
+			cNMTMaster pNMTMaster = pNMT as cNMTMaster;
+			tCopKernel Ret;
+
+			InitParam.m_bNodeId = m_bLocalNodeId;
+			InitParam.m_bBaudIndex = (byte)m_CdrvBaudIndex;
+			InitParam.m_fMaster = (byte)(m_fMaster ? 1 : 0);
+			InitParam.m_dwDeviceType = (uint)Identity.m_dwDeviceType;
+			InitParam.m_dwVendorId = (uint)Identity.m_dwVendorId;
+			InitParam.m_dwProductCode = (uint)Identity.m_dwProductCode;
+			InitParam.m_dwRevision = (uint)Identity.m_dwRevision;
+			InitParam.m_dwSerNum = (uint)Identity.m_dwSerNum;
+
+			if (!m_gchDelegateWin.IsAllocated)
+			{
+				m_delegateWinEventCallback = new DelegateWinEventCallback(WinEventCallback);
+				m_gchDelegateWin = GCHandle.Alloc(m_delegateWinEventCallback);
+			}
+			if (!m_gchDelegateHbc.IsAllocated)
+			{
+				m_delegateHbcEventCallback = new DelegateHbcEventCallback(HbcEventCallback);
+				m_gchDelegateHbc = GCHandle.Alloc(m_delegateHbcEventCallback);
+			}
+			InitParam.m_fpWinEventCallback = Marshal.GetFunctionPointerForDelegate(m_delegateWinEventCallback);
+			InitParam.m_fpHbcEventCallback = Marshal.GetFunctionPointerForDelegate(m_delegateHbcEventCallback);
+			InitParam.m_fpNmtEventCallback = pNMT.GetPtrNmtEventCallback();
+			if (pNMTMaster != null)
+			{
+				InitParam.m_fpNmtmEventCallback = pNMTMaster.GetPtrNmtmEventCallback();
+			}
+
+			// The stack copies the strings and writes the handle before it calls back.
+			fixed (char* pszDevName = Identity.m_sDevName, pszHwVersion = Identity.m_sHwVersion, pszSwVersion = Identity.m_sSwVersion)
+			fixed (byte* pInstanceHdl = &m_InstanceHdl)
+			{
+				InitParam.m_pszDevName = pszDevName;
+				InitParam.m_pszHwVersion = pszHwVersion;
+				InitParam.m_pszSwVersion = pszSwVersion;
+				Ret = Module1.CcmInitCANopen(pInstanceHdl, &InitParam, 1);
+			}
+			if (Ret != tCopKernel.kCopSuccessful)
+			{
+				throw new cCANopenException(Ret);
+			}
+		}
+
+		/// <summary>
+		/// Starts the target OS layer, which all instances share, with the first instance.
+		/// </summary>
+		private void InitTgtOs()
+		{
+			if (!m_fOneInstanceInited)
+			{
+				Module1.TgtOsInit();
+				Module1.TgtOsStart();
+				m_fOneInstanceInited = true;
+			}
+		}
+
+		/// <summary>
+		/// Stops the target OS layer for this instance. The layer is shared by all instances and
+		/// stays up for those that follow, so nothing is left to do here.
+		/// </summary>
+		private void ShutDownTgtOs()
+		{
+		}
+
+		/// <summary>
+		/// Keeps the driver parameters.
+		/// </summary>
+		/// <param name="pCdrvParam_p">The boxed <see cref="tCdrvWinParam"/>, or null for the Low-Level driver.</param>
+		private void InitCdrvParam(System.ValueType pCdrvParam_p)
+		{
+			m_pCdrvParam = pCdrvParam_p;
+		}
+
+		/// <summary>
+		/// Called by the stack for driver states, NMT commands and LSS confirmations.
+		/// </summary>
+		private tCopKernel WinEventCallback(byte InstanceHandle, uint dwEvent_p, long dwParam1_p, long dwParam2_p, long dwParam3_p, long dwParam4_p)
+		{
+			tCopKernel Ret = tCopKernel.kCopSuccessful;
+			cNMTSlave pNMTSlave = m_pNMT as cNMTSlave;
+
+			switch ((tCcmWinEvent)dwEvent_p)
+			{
+				case tCcmWinEvent.kCcmWinEventCdrvState:
+					raise_EventError(this, enumCopKernel.kCobCdrvStateSet, (enumCdrvStatus)dwParam1_p);
+					raise_EventErrorLabview(enumCopKernel.kCobCdrvStateSet);
+					break;
+				case tCcmWinEvent.kCcmWinEventNmtCommand:
+					if (pNMTSlave != null)
+					{
+						Ret = pNMTSlave.NmtsEventCallback((uint)dwParam1_p);
+					}
+					break;
+				case tCcmWinEvent.kCcmWinEventLssConfirm:
+					if (m_pLSSMaster != null)
+					{
+						m_pLSSMaster.LssmEventCallback((byte)dwParam1_p, (tCopKernel)dwParam2_p, (uint)dwParam3_p);
+					}
+					break;
+			}
+			return Ret;
+		}
+
+		/// <summary>
+		/// Called by the stack for heartbeat events; hands them to the consumer of that node.
+		/// </summary>
+		private unsafe tCopKernel HbcEventCallback(byte InstanceHandle, byte bNodeId_p, uint ErrCtrlEvent_p)
+		{
+			cHeartbeatConsumer pHeartbeatConsumer;
+			byte bNodeState = 0;
+
+			Monitor.Enter(m_htHeartbeatConsumer);
+			pHeartbeatConsumer = (cHeartbeatConsumer) m_htHeartbeatConsumer[bNodeId_p];
+			Monitor.Exit(m_htHeartbeatConsumer);
+			if (pHeartbeatConsumer != null)
+			{
+				Module1.HbcGetNodeState(GetInstancePtr()->m_pHbcInstance, bNodeId_p, &bNodeState);
+				pHeartbeatConsumer.RaiseHeartbeat((enumNMTErrorControlEvent)ErrCtrlEvent_p, (enumNMTState)bNodeState);
+			}
+			return tCopKernel.kCopSuccessful;
+		}
+
 		/// <summary>
 		/// Dispose of internally used ressources.
 		/// </summary>

@@ -61,6 +61,51 @@ namespace CANopenDotNET
         protected int m_dwTime;
         private DelegateCobCallback m_delegateCobCallback;
         private GCHandle m_gchDelegate;
+        protected internal unsafe cCOB(cCANopen Instance_p, int dwCobId_p, enumCobType CobType_p, Object pObject_p, int dwCycleTime_p)
+        {
+            m_Instance = Instance_p;
+            m_pObject = pObject_p;
+            // The COB-ID comes first, as CobId reads it.
+            m_pCobParam = (tCobParam*)Marshal.AllocHGlobal(sizeof(tCobParam));
+            *m_pCobParam = new tCobParam();
+            m_pCobParam->m_dwCanId = (uint)dwCobId_p;
+            m_pCobParam->m_bCobType = (byte)CobType_p;
+            m_pCobParam->m_dwCycleTime = (uint)dwCycleTime_p;
+            m_delegateCobCallback = new DelegateCobCallback(CobCallback);
+            m_gchDelegate = GCHandle.Alloc(m_delegateCobCallback);
+            m_pCobParam->m_fpCobCallback = Marshal.GetFunctionPointerForDelegate(m_delegateCobCallback);
+            tCopKernel Ret = Module1.CobDefine(Instance_p.GetInstancePtr()->m_pCobInstance, m_pCobParam);
+            if (Ret != tCopKernel.kCopSuccessful)
+            {
+                SafeFree();
+                throw new cCANopenException(Ret);
+            }
+        }
+        /// <summary>
+        /// Called by the stack when a frame has been received into m_pCobParam.
+        /// </summary>
+        private unsafe tCopKernel CobCallback(byte InstanceHandle, tCobParam* pCobParam, uint Event_p)
+        {
+            byte* pbData = pCobParam->m_abData;
+            m_dwTime = (int)pCobParam->m_dwTime;
+            raise_EventReceived(this, m_pObject);
+            raise_EventReceivedLabview(CobId, pCobParam->m_bSize, pbData[0], pbData[1], pbData[2], pbData[3], pbData[4], pbData[5], pbData[6], pbData[7]);
+            return tCopKernel.kCopSuccessful;
+        }
+        private unsafe void ManagedFree()
+        {
+            try
+            {
+                if (m_pCobParam != null)
+                {
+                    Module1.CobUndefine(m_Instance.GetInstancePtr()->m_pCobInstance, (ushort)CobId);
+                }
+            }
+            finally
+            {
+                SafeFree();
+            }
+        }
         /// <summary>
         /// Each release is guarded and the pointer is set back to null, so calling this twice
         /// neither frees the block twice nor frees an unallocated handle.

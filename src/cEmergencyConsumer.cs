@@ -28,6 +28,29 @@ namespace CANopenDotNET
         protected cCANopen m_Instance;
         private DelegateCcmEmccEventCallback m_delegateCcmEmccEventCallback;
         private GCHandle m_gchDelegate;
+        protected internal unsafe cEmergencyConsumer(cCANopen Instance_p)
+        {
+            m_Instance = Instance_p;
+            m_delegateCcmEmccEventCallback = new DelegateCcmEmccEventCallback(EmccEventCallback);
+            m_gchDelegate = GCHandle.Alloc(m_delegateCcmEmccEventCallback);
+            Instance_p.GetInstancePtr()->m_fpEmccEventCallback = Marshal.GetFunctionPointerForDelegate(m_delegateCcmEmccEventCallback);
+        }
+        private unsafe tCopKernel EmccEventCallback(byte InstanceHandle, byte bNodeId_p, tEmcParam* pEmcParam_p)
+        {
+            byte[] abUserCode = new byte[5];
+            Marshal.Copy((IntPtr)pEmcParam_p->m_abManufacturer, abUserCode, 0, abUserCode.Length);
+            raise_EventEmergency(bNodeId_p, (short)pEmcParam_p->m_wErrorCode, pEmcParam_p->m_bErrorRegister, abUserCode);
+            return tCopKernel.kCopSuccessful;
+        }
+        private unsafe void ManagedFree()
+        {
+            if (m_gchDelegate.IsAllocated)
+            {
+                m_Instance.GetInstancePtr()->m_fpEmccEventCallback = IntPtr.Zero;
+                m_gchDelegate.Free();
+            }
+            m_Instance = null;
+        }
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)

@@ -39,6 +39,42 @@ namespace CANopenDotNET
         protected cCANopen m_Instance;
         protected byte m_bNodeId;
 
+        /// <summary>
+        /// Sets the expected heartbeat time of the node in the local object 0x1016; 0 turns the
+        /// watch off. The subindex already holding the node is reused, else a free one is taken.
+        /// </summary>
+        public unsafe void Configure(short wHeartbeatTime_p)
+        {
+            void* pObdInstance = m_Instance.GetInstancePtr()->m_pObdInstance;
+            uint dwValue = 0;
+            uint dwSize;
+            byte bSubIndex;
+            tCopKernel Ret = tCopKernel.kCopSuccessful;
+
+            for (bSubIndex = 1; bSubIndex <= 8; bSubIndex++)
+            {
+                dwSize = sizeof(uint);
+                Module1.ObdReadEntry(pObdInstance, 0x1016, bSubIndex, &dwValue, &dwSize);
+                if (((dwValue >> 16) & 0xFF) == m_bNodeId)
+                {
+                    break;
+                }
+            }
+            if (bSubIndex > 8)
+            {
+                Ret = Module1.HbcGetNextFreeConsumer(m_Instance.GetInstancePtr()->m_pHbcInstance, &bSubIndex);
+            }
+            if (Ret == tCopKernel.kCopSuccessful)
+            {
+                dwValue = ((uint)m_bNodeId << 16) | (ushort)wHeartbeatTime_p;
+                Ret = Module1.ObdWriteEntry(pObdInstance, 0x1016, bSubIndex, &dwValue, sizeof(uint));
+            }
+            if (Ret != tCopKernel.kCopSuccessful)
+            {
+                throw new cCANopenException(Ret);
+            }
+        }
+
         private void DestroyInstance()
         {
             // Configure(0) runs first while m_Instance is still set. RemoveHeartbeatConsumer needs

@@ -13,6 +13,19 @@ namespace CANopenDotNET
     {
         protected cCANopen m_Instance;
 
+        /// <summary>
+        /// Sets the heartbeat time of this node in the local object 0x1017; 0 stops the heartbeat.
+        /// </summary>
+        public unsafe void Configure(short wHeartbeatTime_p)
+        {
+            ushort wHeartbeatTime = (ushort)wHeartbeatTime_p;
+            tCopKernel Ret = Module1.ObdWriteEntry(m_Instance.GetInstancePtr()->m_pObdInstance, 0x1017, 0, &wHeartbeatTime, sizeof(ushort));
+            if (Ret != tCopKernel.kCopSuccessful)
+            {
+                throw new cCANopenException(Ret);
+            }
+        }
+
         private void DestroyInstance()
         {
             m_Instance = null;

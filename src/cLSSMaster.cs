@@ -154,6 +154,149 @@ namespace CANopenDotNET
                 }
             }
         }
+        /// <summary>
+        /// Waits for the end of the operation started by Begin...(); its results stay in the fields.
+        /// </summary>
+        protected void WaitForEnd(IAsyncResult pAsyncResult_p)
+        {
+            if (m_WaitHandle == null)
+            {
+                throw new InvalidOperationException("Always call End...() after Begin...() only!");
+            }
+            if (pAsyncResult_p != this)
+            {
+                throw new InvalidOperationException("Invalid IAsyncResult passed!");
+            }
+            m_WaitHandle.WaitOne();
+            m_WaitHandle.Close();
+            m_WaitHandle = null;
+        }
+        /// <summary>
+        /// Waits for the end of the inquiry and hands back what the slave answered.
+        /// </summary>
+        /// <returns>The services that were left unanswered; kNone when all were answered.</returns>
+        public enumLSSInquiryService EndInquireIdentity(ref tLSSAddress LSSAddress_p, ref byte bNodeId_p, IAsyncResult pAsyncResult_p)
+        {
+            WaitForEnd(pAsyncResult_p);
+            LSSAddress_p = m_LSSAddress;
+            bNodeId_p = m_bNodeId;
+            m_LSSAddress = new tLSSAddress();
+            m_bNodeId = 0;
+            return m_InquiryService;
+        }
+        /// <summary>
+        /// Waits for the end of the configuration.
+        /// </summary>
+        /// <returns>kIdle when every step was done, else the step at which it stopped.</returns>
+        public enumLSSConfigureState EndConfigureSlave(IAsyncResult pAsyncResult_p)
+        {
+            WaitForEnd(pAsyncResult_p);
+            enumLSSConfigureState ConfigureState = m_ConfigureState;
+            m_ConfigureState = enumLSSConfigureState.kIdle;
+            return ConfigureState;
+        }
+        /// <summary>
+        /// Switches the slaves into configuration mode and inquires the lowest service still in
+        /// m_InquiryService; its confirmation starts the next one.
+        /// </summary>
+        protected unsafe tCopKernel StartInquireIdentity()
+        {
+            void* pLssmInstance = m_Instance.GetInstancePtr()->m_pLssmInstance;
+            byte bCommand = (byte)tLssCommand.kLssInquireVendorId;
+            for (int iServices = (int)m_InquiryService; (iServices != 0) && ((iServices & 1) == 0); iServices >>= 1)
+            {
+                bCommand++;
+            }
+            tCopKernel Ret = Module1.LssmSwitchModeGlobal(pLssmInstance, (uint)enumLSSMode.kConfiguration);
+            if (Ret == tCopKernel.kCopSuccessful)
+            {
+                Ret = Module1.LssmInquireIdentity(pLssmInstance, bCommand);
+            }
+            return Ret;
+        }
+        /// <summary>
+        /// Starts the step after m_ConfigureState: node-ID, then bit timing and its activation when
+        /// a timing was given, then store when asked, and back to kIdle with the slaves switched
+        /// to operation mode.
+        /// </summary>
+        protected unsafe tCopKernel StartConfigureSlave()
+        {
+            void* pLssmInstance = m_Instance.GetInstancePtr()->m_pLssmInstance;
+            tCopKernel Ret;
+            if (m_ConfigureState == enumLSSConfigureState.kIdle)
+            {
+                m_ConfigureState = enumLSSConfigureState.kNodeId;
+                Ret = Module1.LssmSwitchModeGlobal(pLssmInstance, (uint)enumLSSMode.kConfiguration);
+                if (Ret == tCopKernel.kCopSuccessful)
+                {
+                    Ret = Module1.LssmConfigureNodeId(pLssmInstance, m_bNodeId);
+                }
+            }
+            else if ((m_ConfigureState == enumLSSConfigureState.kNodeId) && (m_pBitTiming != null))
+            {
+                tLSSBitTiming BitTiming = (tLSSBitTiming)m_pBitTiming;
+                tLssmBitTiming LssmBitTiming;
+                LssmBitTiming.m_bTableSelector = BitTiming.m_bTableSelector;
+                LssmBitTiming.m_bTableIndex = BitTiming.m_bTableIndex;
+                m_ConfigureState = enumLSSConfigureState.kConfigureBitTiming;
+                Ret = Module1.LssmConfigureBitTiming(pLssmInstance, &LssmBitTiming);
+            }
+            else if (m_ConfigureState == enumLSSConfigureState.kConfigureBitTiming)
+            {
+                m_ConfigureState = enumLSSConfigureState.kActivateBitTiming;
+                Ret = Module1.LssmActivateBitTiming(pLssmInstance, m_wSwitchDelay);
+            }
+            else if (m_fStore && (m_ConfigureState != enumLSSConfigureState.kStore))
+            {
+                m_ConfigureState = enumLSSConfigureState.kStore;
+                Ret = Module1.LssmStoreConfiguration(pLssmInstance);
+            }
+            else
+            {
+                m_ConfigureState = enumLSSConfigureState.kIdle;
+                Ret = Module1.LssmSwitchModeGlobal(pLssmInstance, (uint)enumLSSMode.kOperation);
+            }
+            return Ret;
+        }
+        /// <summary>
+        /// Called through the WinEvent callback with the confirmation of an LSS command: an
+        /// inquired value goes into the fields and the next service is inquired, a configuration
+        /// step that succeeded is followed by the next one on the thread pool, and anything else
+        /// ends the operation.
+        /// </summary>
+        protected internal unsafe void LssmEventCallback(byte bCommand_p, tCopKernel Ret_p, uint dwValue_p)
+        {
+            if (bCommand_p >= (byte)tLssCommand.kLssInquireVendorId)
+            {
+                if (Ret_p == tCopKernel.kCopSuccessful)
+                {
+                    switch ((enumLSSInquiryService)(1 << (bCommand_p - (byte)tLssCommand.kLssInquireVendorId)))
+                    {
+                        case enumLSSInquiryService.kVendorId: m_LSSAddress.m_dwVendorId = dwValue_p; break;
+                        case enumLSSInquiryService.kProductCode: m_LSSAddress.m_dwProductCode = dwValue_p; break;
+                        case enumLSSInquiryService.kRevision: m_LSSAddress.m_dwRevision = dwValue_p; break;
+                        case enumLSSInquiryService.kSerNum: m_LSSAddress.m_dwSerNum = dwValue_p; break;
+                        default: m_bNodeId = (byte)dwValue_p; break;
+                    }
+                    m_InquiryService &= ~(enumLSSInquiryService)(1 << (bCommand_p - (byte)tLssCommand.kLssInquireVendorId));
+                    if ((m_InquiryService != enumLSSInquiryService.kNone) && (StartInquireIdentity() == tCopKernel.kCopSuccessful))
+                    {
+                        return;
+                    }
+                }
+                Module1.LssmSwitchModeGlobal(m_Instance.GetInstancePtr()->m_pLssmInstance, (uint)enumLSSMode.kOperation);
+            }
+            else if (Ret_p == tCopKernel.kCopSuccessful)
+            {
+                ThreadPool.QueueUserWorkItem(RestartConfigureSlave);
+                return;
+            }
+            m_WaitHandle.Set();
+            if (m_delegateAsyncCallback != null)
+            {
+                m_delegateAsyncCallback((IAsyncResult)this);
+            }
+        }
         protected void SetupWaitHandle(AsyncCallback delegateAsyncCallback_p, Object pAsyncState_p)
         {
             if (m_WaitHandle != null)

@@ -272,6 +272,28 @@ namespace CANopenDotNET
 		}
 
 		/// <summary>
+		/// Called by the stack on every NMT state change of the local node.
+		/// </summary>
+		private unsafe tCopKernel NmtEventCallback(byte InstanceHandle, uint NmtEvent_p)
+		{
+			enumNMTState NmtState = (enumNMTState)Module1.ObdGetNodeState(m_Instance.GetInstancePtr()->m_pObdInstance);
+			AsyncCallback delegateAsyncCallback = m_delegateAsyncCallback;
+
+			raise_EventNmt((enumNMTEvent)NmtEvent_p, NmtState);
+			// The configured mode is reached: operational for a master, pre-operational for a slave.
+			if (NmtState == ((this is cNMTMaster) ? enumNMTState.kOperational : enumNMTState.kPreOperational))
+			{
+				m_delegateAsyncCallback = null;
+				SignalConnectToNet();
+				if (delegateAsyncCallback != null)
+				{
+					delegateAsyncCallback(this);
+				}
+			}
+			return tCopKernel.kCopSuccessful;
+		}
+
+		/// <summary>
 		/// Signals that the CANopen node is operational.
 		/// </summary>
 		protected internal void SignalConnectToNet()

@@ -63,6 +63,37 @@ namespace CANopenDotNET
 		}
 
 		/// <summary>
+		/// This callback function is called by the CANopen kernel upon an error control event of a <c>NMT slave</c>.
+		/// </summary>
+		private unsafe tCopKernel NmtmEventCallback(byte InstanceHandle, byte bNodeId_p, uint ErrCtrlEvent_p)
+		{
+			tNmtmSlaveInfo SlaveInfo = new tNmtmSlaveInfo();
+			Module1.NmtmGetSlaveInfo(m_Instance.GetInstancePtr()->m_pNmtmInstance, bNodeId_p, &SlaveInfo);
+			raise_EventNmtSlave(bNodeId_p, (enumNMTErrorControlEvent)ErrCtrlEvent_p, (enumNMTState)SlaveInfo.m_bNodeState);
+			return tCopKernel.kCopSuccessful;
+		}
+
+		/// <summary>
+		/// This function returns the function pointer to the callback for <c>NMT slave</c> events.
+		/// </summary>
+		protected internal System.IntPtr GetPtrNmtmEventCallback()
+		{
+			return Marshal.GetFunctionPointerForDelegate(m_delegateCcmNmtmEventCallback);
+		}
+
+		/// <summary>
+		/// This function clears all resources of the current object.
+		/// </summary>
+		private void ClearMembers()
+		{
+			if (m_gchDelegate.IsAllocated)
+			{
+				m_gchDelegate.Free();
+			}
+			m_Instance = null;
+		}
+
+		/// <summary>
 		/// This function releases all resources of the NMT Master object.
 		/// </summary>
 		/// <param name="A_0">if set to <c>true</c> [A_0] explicit release, else garbage collector called.</param>

@@ -361,6 +361,88 @@ namespace CANopenDotNET
             return m_dwAbortCode;
         }
 
+        public void ReadObject(
+            [MarshalAs(UnmanagedType.U4)] int wIndex_p,
+            [MarshalAs(UnmanagedType.U1)] byte bSubIndex_p,
+            [MarshalAs(UnmanagedType.U4)] int dwStringSize_p,
+            enumSDOType Type_p,
+            [MarshalAs(UnmanagedType.U4)] int dwTimeOut_p)
+        {
+            // The string form reads into a buffer of dwStringSize_p bytes; the empty string tells
+            // the finish callback to hand back a string.
+            Transfer(wIndex_p, bSubIndex_p, string.Empty, new byte[dwStringSize_p], false, Type_p, dwTimeOut_p);
+        }
+
+        public void ReadObject(
+            [MarshalAs(UnmanagedType.U4)] int wIndex_p,
+            [MarshalAs(UnmanagedType.U1)] byte bSubIndex_p,
+            object pObject_p,
+            enumSDOType Type_p,
+            [MarshalAs(UnmanagedType.U4)] int dwTimeOut_p)
+        {
+            // The given object sets the type and the size of the value to read: a byte array its
+            // length, any other value its marshalled size.
+            byte[] abData = pObject_p as byte[];
+            abData = new byte[(abData != null) ? abData.Length : Marshal.SizeOf(pObject_p)];
+            Transfer(wIndex_p, bSubIndex_p, pObject_p, abData, false, Type_p, dwTimeOut_p);
+        }
+
+        public void WriteObject(
+            [MarshalAs(UnmanagedType.U4)] int wIndex_p,
+            [MarshalAs(UnmanagedType.U1)] byte bSubIndex_p,
+            string pString_p,
+            enumSDOType Type_p,
+            [MarshalAs(UnmanagedType.U4)] int dwTimeOut_p)
+        {
+            Transfer(wIndex_p, bSubIndex_p, pString_p, System.Text.Encoding.ASCII.GetBytes(pString_p), true, Type_p, dwTimeOut_p);
+        }
+
+        public void WriteObject(
+            [MarshalAs(UnmanagedType.U4)] int wIndex_p,
+            [MarshalAs(UnmanagedType.U1)] byte bSubIndex_p,
+            object pObject_p,
+            enumSDOType Type_p,
+            [MarshalAs(UnmanagedType.U4)] int dwTimeOut_p)
+        {
+            byte[] abData = pObject_p as byte[];
+            if (abData == null)
+            {
+                // A value is sent as its bytes in memory, least significant first.
+                abData = new byte[Marshal.SizeOf(pObject_p)];
+                GCHandle gchData = GCHandle.Alloc(abData, GCHandleType.Pinned);
+                Marshal.StructureToPtr(pObject_p, gchData.AddrOfPinnedObject(), false);
+                gchData.Free();
+            }
+            Transfer(wIndex_p, bSubIndex_p, pObject_p, abData, true, Type_p, dwTimeOut_p);
+        }
+
+        public unsafe IAsyncResult BeginNetworkIndication(
+            [MarshalAs(UnmanagedType.U4)] int wNetworkId_p,
+            [MarshalAs(UnmanagedType.U1)] byte bRemoteServerNodeId_p,
+            [MarshalAs(UnmanagedType.U4)] int dwTimeOut_p)
+        {
+            _tagSdocNetworkParam NetworkParam = new _tagSdocNetworkParam();
+
+            SetupWaitHandle();
+            m_wNetworkId = (short)wNetworkId_p;
+            m_bRemoteServerNodeId = bRemoteServerNodeId_p;
+            NetworkParam.m_wSdocIndex = m_wClientIndex;
+            NetworkParam.m_wNetworkId = (ushort)wNetworkId_p;
+            NetworkParam.m_bRemoteNodeId = bRemoteServerNodeId_p;
+            NetworkParam.m_dwTimeout = (uint)dwTimeOut_p;
+            NetworkParam.m_fpCbFinished = Marshal.GetFunctionPointerForDelegate(m_delegateSdocCbNetworIndFinished);
+            m_SdoState = enumSDOState.kRunning;
+            tCopKernel Ret = Module1.SdocIndicateNetwork(m_Instance.GetInstancePtr()->m_pSdocInstance, &NetworkParam);
+            if (Ret != tCopKernel.kCopSuccessful)
+            {
+                m_SdoState = enumSDOState.kNotActive;
+                m_WaitHandle.Close();
+                m_WaitHandle = null;
+                throw new cCANopenException(Ret);
+            }
+            return this;
+        }
+
         public IAsyncResult BeginNetworkIndication(
         [MarshalAs(UnmanagedType.U4)] int wNetworkId_p,
             [MarshalAs(UnmanagedType.U1)] byte bRemoteServerNodeId_p)
@@ -670,6 +752,157 @@ namespace CANopenDotNET
             }
         }
 
+        private unsafe void cSDOcreate(
+            cCANopen Instance_p,
+            byte bServerNodeId_p,
+            short wClientIndex_p,
+            int dwRxCanId_p,
+            int dwTxCanId_p,
+            int dwTimeOut_p,
+            short wNetworkId_p,
+            byte bRemoteNodeId_p)
+        {
+            _tagSdocParam SdocParam = new _tagSdocParam();
+
+            SdocParam.m_wSdocIndex = (ushort)wClientIndex_p;
+            SdocParam.m_dwCobIdRx = (uint)dwRxCanId_p;
+            SdocParam.m_dwCobIdTx = (uint)dwTxCanId_p;
+            SdocParam.m_bServerNodeId = bServerNodeId_p;
+            SdocParam.m_dwTimeout = (uint)dwTimeOut_p;
+            SdocParam.m_wNetworkId = (ushort)wNetworkId_p;
+            SdocParam.m_bRemoteNodeId = bRemoteNodeId_p;
+            tCopKernel Ret = Module1.SdocDefineClient(Instance_p.GetInstancePtr()->m_pSdocInstance, &SdocParam);
+            if (Ret != tCopKernel.kCopSuccessful)
+            {
+                throw new cCANopenException(Ret);
+            }
+            m_wClientIndex = (ushort)wClientIndex_p;
+            m_bServerNodeId = bServerNodeId_p;
+            m_wNetworkId = m_wAutoNetworkId = wNetworkId_p;
+            m_bRemoteServerNodeId = m_bAutoRemoteServerNodeId = bRemoteNodeId_p;
+
+            m_delegateSdocCbTransferFinished = new DelegateSdocCbFinished(SdocCbTransferFinished);
+            m_gchDelegateCbTransferFinished = GCHandle.Alloc(m_delegateSdocCbTransferFinished);
+            m_delegateSdocCbNetworIndFinished = new DelegateSdocCbFinished(SdocCbNetworkIndFinished);
+            m_gchDelegateCbNetworkIndFinished = GCHandle.Alloc(m_delegateSdocCbNetworIndFinished);
+
+            m_pTransferParam = (_tagSdocTransferParam*)Marshal.AllocHGlobal(sizeof(_tagSdocTransferParam));
+            *m_pTransferParam = new _tagSdocTransferParam();
+            m_pTransferParam->m_wSdocIndex = m_wClientIndex;
+            m_pTransferParam->m_fpCbFinished = Marshal.GetFunctionPointerForDelegate(m_delegateSdocCbTransferFinished);
+        }
+
+        /// <summary>
+        /// Starts a read or write of abData_p. Without a pending Begin the call blocks on a wait
+        /// handle of its own until the transfer has finished.
+        /// </summary>
+        private unsafe void Transfer(int wIndex_p, byte bSubIndex_p, object pObject_p, byte[] abData_p, bool fWrite_p, enumSDOType Type_p, int dwTimeOut_p)
+        {
+            // The fields below belong to the running transfer until it finishes.
+            if (m_SdoState == enumSDOState.kRunning)
+            {
+                throw new cCANopenException(enumCopKernel.kSdocBusy);
+            }
+            bool fBlocking = (m_WaitHandle == null);
+            if (fBlocking)
+            {
+                SetupWaitHandle();
+            }
+            m_pObject = pObject_p;
+            m_gchObject = GCHandle.Alloc(abData_p, GCHandleType.Pinned);
+            m_pTransferParam->m_wObjIndex = (ushort)wIndex_p;
+            m_pTransferParam->m_bObjSubIndex = bSubIndex_p;
+            m_pTransferParam->m_fWrite = (byte)(fWrite_p ? 1 : 0);
+            m_pTransferParam->m_pData = (void*)m_gchObject.AddrOfPinnedObject();
+            m_pTransferParam->m_dwDataSize = (uint)abData_p.Length;
+            m_pTransferParam->m_dwTimeout = (uint)dwTimeOut_p;
+            m_SdoState = enumSDOState.kRunning;
+            tCopKernel Ret = StartTransfer(m_pTransferParam, Type_p);
+            if (Ret != tCopKernel.kCopSuccessful)
+            {
+                m_SdoState = enumSDOState.kNotActive;
+                m_gchObject.Free();
+                m_WaitHandle.Close();
+                m_WaitHandle = null;
+                throw new cCANopenException(Ret);
+            }
+            if (fBlocking)
+            {
+                EndWriteObject(this);
+            }
+        }
+
+        private unsafe tCopKernel StartTransfer(_tagSdocTransferParam* pTransferParam_p, enumSDOType Type_p)
+        {
+            // Once the server has refused a block transfer, kAuto goes segmented at once.
+            if ((Type_p == enumSDOType.kAuto) && m_fNoBlockTransferSupported)
+            {
+                Type_p = enumSDOType.kSegment;
+            }
+            pTransferParam_p->m_bSdoType = (byte)Type_p;
+            return Module1.SdocInitTransfer(m_Instance.GetInstancePtr()->m_pSdocInstance, pTransferParam_p);
+        }
+
+        private unsafe void SdocCbTransferFinished(byte InstanceHandle, _tagSdocCbFinishParam* pParamList_p)
+        {
+            // kAuto tries a block transfer first; a server that refuses it gets the transfer
+            // again, segmented.
+            if ((m_pTransferParam->m_bSdoType == (byte)enumSDOType.kAuto) && (pParamList_p->m_dwAbortCode == (uint)cAbortCode.UnknownCommandSpecifier))
+            {
+                NoBlockTransferSupported = true;
+                ThreadPool.QueueUserWorkItem(RestartTransfer);
+                return;
+            }
+            m_SdoState = (enumSDOState)pParamList_p->m_bSdoState;
+            m_dwAbortCode = (int)pParamList_p->m_dwAbortCode;
+            m_dwTransBytes = (int)pParamList_p->m_dwTransferredBytes;
+            if ((m_SdoState == enumSDOState.kFinished) && (m_pTransferParam->m_fWrite == 0))
+            {
+                byte[] abData = (byte[])m_gchObject.Target;
+                if (m_pObject is string)
+                {
+                    m_pObject = System.Text.Encoding.ASCII.GetString(abData, 0, m_dwTransBytes);
+                }
+                else if (m_pObject is byte[])
+                {
+                    byte[] abObject = new byte[m_dwTransBytes];
+                    Array.Copy(abData, abObject, m_dwTransBytes);
+                    m_pObject = abObject;
+                }
+                else
+                {
+                    m_pObject = Marshal.PtrToStructure(m_gchObject.AddrOfPinnedObject(), m_pObject.GetType());
+                }
+            }
+            m_gchObject.Free();
+            raise_EventSdoFinished(this, m_bServerNodeId, m_pObject, m_SdoState, m_dwAbortCode, m_dwTransBytes);
+            m_WaitHandle.Set();
+        }
+
+        private unsafe void SdocCbNetworkIndFinished(byte InstanceHandle, _tagSdocCbFinishParam* pParamList_p)
+        {
+            m_SdoState = (enumSDOState)pParamList_p->m_bSdoState;
+            m_dwAbortCode = (int)pParamList_p->m_dwAbortCode;
+            raise_EventNetworkIndFinished(this, m_bServerNodeId, m_wNetworkId, m_bRemoteServerNodeId, m_SdoState, m_dwAbortCode);
+            m_WaitHandle.Set();
+        }
+
+        private unsafe void FreeInstance()
+        {
+            // A shut-down instance has freed its clients already.
+            if ((m_wClientIndex != 0xFFFF) && !IsDisposed)
+            {
+                Module1.SdocUndefineClient(m_Instance.GetInstancePtr()->m_pSdocInstance, m_wClientIndex);
+            }
+            m_wClientIndex = 0xFFFF;
+            if (m_gchObject.IsAllocated)
+            {
+                m_gchObject.Free();
+            }
+            DestroyInstance();
+            m_Instance = null;
+        }
+
         private unsafe void RestartTransfer(object pObject_p)
         {
             // Starts again from the stored transfer parameters, with kSegment as the transfer
@@ -743,6 +976,14 @@ namespace CANopenDotNET
             {
                 // Null when no Begin is pending and again after an End has closed the handle.
                 return m_WaitHandle;
+            }
+        }
+        virtual public bool IsCompleted
+        {
+            get
+            {
+                // No pending Begin, or its handle set.
+                return (m_WaitHandle == null) || m_WaitHandle.WaitOne(0, false);
             }
         }
         virtual public bool CompletedSynchronously
