@@ -103,7 +103,8 @@ public static class VirtualCanBus
         bool fAcknowledged = false;
         foreach (StackNode Node in s_aNodes)
         {
-            if ((Node != null) && (Node != Sender_p))
+            // A node in initialisation, before its bootup, takes no part in communication.
+            if ((Node != null) && (Node != Sender_p) && (Node.m_bState != (byte)CANopenDotNET.enumNMTState.kInitialisation))
             {
                 fAcknowledged = true;
                 Node.Receive(wCanId_p, abData_p);

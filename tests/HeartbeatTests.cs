@@ -16,24 +16,29 @@ namespace CANopenDotNET.Tests
         [Fact]
         public void Consumer_ReportsConnectedStateChangedAndLost()
         {
+            var SlaveStates = new Events<enumNMTState>();
             using (cCANopen Slave = Bus.Start(2, false))
-            using (cCANopen Master = Bus.Start(1, true))
-            using (cHeartbeatConsumer Consumer = Master.CreateHeartbeatConsumer(2, 300))
             {
-                var Heartbeats = Log(Consumer);
-                Slave.GetHeartbeatProducer().Configure(50);
-                Assert.Equal(((byte)2, enumNMTErrorControlEvent.kHbcConnected, enumNMTState.kOperational), Heartbeats.WaitFor(e => true));
-                VirtualCanBus.SendFrame(0x000, (byte)enumNMTCommand.kStopRemoteNode, 2);
-                Assert.Equal(((byte)2, enumNMTErrorControlEvent.kHbcNodeStateChanged, enumNMTState.kStopped), Heartbeats.WaitFor(e => true));
-                Slave.GetHeartbeatProducer().Configure(0);
-                Assert.Equal(((byte)2, enumNMTErrorControlEvent.kHbcConnectionLost, enumNMTState.kStopped), Heartbeats.WaitFor(e => true));
+                Slave.GetNMT().EventNmt += (Event, State) => SlaveStates.Add(State);
+                using (cCANopen Master = Bus.Start(1, true))
+                using (cHeartbeatConsumer Consumer = Master.CreateHeartbeatConsumer(2, 300))
+                {
+                    var Heartbeats = Log(Consumer);
+                    SlaveStates.WaitFor(s => s == enumNMTState.kOperational);
+                    Slave.GetHeartbeatProducer().Configure(50);
+                    Assert.Equal(((byte)2, enumNMTErrorControlEvent.kHbcConnected, enumNMTState.kOperational), Heartbeats.WaitFor(e => true));
+                    VirtualCanBus.SendFrame(0x000, (byte)enumNMTCommand.kStopRemoteNode, 2);
+                    Assert.Equal(((byte)2, enumNMTErrorControlEvent.kHbcNodeStateChanged, enumNMTState.kStopped), Heartbeats.WaitFor(e => true));
+                    Slave.GetHeartbeatProducer().Configure(0);
+                    Assert.Equal(((byte)2, enumNMTErrorControlEvent.kHbcConnectionLost, enumNMTState.kStopped), Heartbeats.WaitFor(e => true));
+                }
             }
         }
 
         [Fact]
         public void ProducerStartedOverSdo_IsLostWhenTheSlaveIsDisposed()
         {
-            cCANopen Slave = Bus.Start(2, false);
+            using (cCANopen Slave = Bus.Start(2, false))
             using (cCANopen Master = Bus.Start(1, true))
             using (cHeartbeatConsumer Consumer = Master.CreateHeartbeatConsumer(2, 300))
             {

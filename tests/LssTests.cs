@@ -47,7 +47,7 @@ namespace CANopenDotNET.Tests
                 Assert.Equal(enumLSSConfigureState.kIdle, Lss.EndConfigureSlave(Lss.BeginConfigureSlave(6, ref BitTiming, 20, true, null, null)));
 
                 VirtualCanBus.SendFrame(0x000, (byte)enumNMTCommand.kResetCommunication, 2);
-                Assert.Equal(((byte)6, enumNMTErrorControlEvent.kBootupReceived, enumNMTState.kPreOperational), SlaveEvents.WaitFor(e => true));
+                Assert.Equal(((byte)6, enumNMTErrorControlEvent.kBootupReceived, enumNMTState.kPreOperational), SlaveEvents.WaitFor(e => e.Item1 == 6));
             }
         }
 

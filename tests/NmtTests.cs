@@ -125,15 +125,17 @@ namespace CANopenDotNET.Tests
         [Fact]
         public void Dispose_FreesTheHandleForANewNode()
         {
-            cCANopen Master = Bus.Start(1, true);
-            cCANopen Slave = Bus.Start(2, false);
-            byte[] abHandles = { Master.LocalInstance, Slave.LocalInstance };
-            Slave.Dispose();
-            Master.Dispose();
-            Assert.Throws<cCANopenException>(() => Slave.LocalInstance);
-            using (cCANopen Other = Bus.Start(4, false))
+            using (cCANopen Master = Bus.Start(1, true))
+            using (cCANopen Slave = Bus.Start(2, false))
             {
-                Assert.Contains(Other.LocalInstance, abHandles);
+                byte[] abHandles = { Master.LocalInstance, Slave.LocalInstance };
+                Slave.Dispose();
+                Master.Dispose();
+                Assert.Throws<cCANopenException>(() => Slave.LocalInstance);
+                using (cCANopen Other = Bus.Start(4, false))
+                {
+                    Assert.Contains(Other.LocalInstance, abHandles);
+                }
             }
         }
 

@@ -184,7 +184,7 @@ namespace CANopenDotNET.Tests
         [Fact]
         public void Dispose_FreesTheClient()
         {
-            cCANopen Master = Bus.Start(1, true);
+            using (cCANopen Master = Bus.Start(1, true))
             using (cCANopen Slave = Bus.Start(2, false))
             using (cSDO Again = Master.CreateSDO(2, 0x1280, 0x582, 0x602, 1000))
             {
