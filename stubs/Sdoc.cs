@@ -76,7 +76,7 @@ partial class Module1
             int iSize = (int)p1->m_dwDataSize;
             bool fBlock = (p1->m_bSdoType == (byte)enumSDOType.kBlock) || ((p1->m_bSdoType == (byte)enumSDOType.kAuto) && (iSize > 4));
             IntPtr fpCbFinished = p1->m_fpCbFinished;
-            uint dwTimeout = (p1->m_dwTimeout != 0) ? p1->m_dwTimeout : Client.m_dwTimeout;
+            uint dwTimeout = p1->m_dwTimeout;
             byte[] abWrite = null;
             if (p1->m_fWrite != 0)
             {
@@ -137,7 +137,7 @@ partial class Module1
             int iTransfer = Client.m_iTransfer;
             byte bRemoteNodeId = p1->m_bRemoteNodeId;
             IntPtr fpCbFinished = p1->m_fpCbFinished;
-            uint dwTimeout = (p1->m_dwTimeout != 0) ? p1->m_dwTimeout : Client.m_dwTimeout;
+            uint dwTimeout = p1->m_dwTimeout;
             VirtualCanBus.Post(delegate
             {
                 if (Client.m_iTransfer != iTransfer)
@@ -219,7 +219,8 @@ internal sealed unsafe partial class StackNode
     /// </summary>
     public void TimeOutSdo(SdoClient Client_p, int iTransfer_p, IntPtr fpCbFinished_p, uint dwTimeout_p)
     {
-        VirtualCanBus.After((dwTimeout_p != 0) ? dwTimeout_p : kSdoDefaultTimeoutMs, delegate
+        uint dwTimeout = (dwTimeout_p != 0) ? dwTimeout_p : Client_p.m_dwTimeout;
+        VirtualCanBus.After((dwTimeout != 0) ? dwTimeout : kSdoDefaultTimeoutMs, delegate
         {
             FinishSdo(Client_p, iTransfer_p, fpCbFinished_p, enumSDOState.kTxAborted, cSDO.cAbortCode.TimeOut, 0);
         });

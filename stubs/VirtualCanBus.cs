@@ -124,6 +124,7 @@ public static class VirtualCanBus
         while (true)
         {
             Action[] aCalls;
+            bool fIdle;
             lock (s_Lock)
             {
                 long lNow = Now;
@@ -146,12 +147,13 @@ public static class VirtualCanBus
                 }
                 aCalls = s_Calls.ToArray();
                 s_Calls.Clear();
+                fIdle = (aCalls.Length == 0) && (s_Work.Count == 0);
             }
             foreach (Action Call in aCalls)
             {
                 Guard(Call);
             }
-            if ((aCalls.Length == 0) && (s_Work.Count == 0))
+            if (fIdle)
             {
                 s_Wake.WaitOne(kTickMs);
             }
