@@ -253,25 +253,18 @@ namespace CANopenDotNET
 		/// </summary>
 		private void ShutDownCANopen()
 		{
+			tCopKernel Ret = tCopKernel.kCopSuccessful;
 		
 			// Only handles 0 to 15 reach the native shutdown; 0xFF or any larger value skips it,
 			// so a second call does not repeat this part.
 			if ((m_InstanceHdl != 0xFF) && (m_InstanceHdl < 16))
 			{ 
 				
-				tCopKernel Ret;
-			
 				Ret = Module1.CcmShutDownCANopen(m_InstanceHdl);
 				// The handle is cleared before the result is checked, so even a failed native
 				// shutdown leaves the object marked as having no instance and later calls do not
 				// retry it.
 				m_InstanceHdl = 0xFF;
-				if (Ret != tCopKernel.kCopSuccessful)
-				{
-					// An exception here ends the method before the delegate handles are freed and
-					// before ShutDownTgtOs runs.
-					throw new cCANopenException(Ret);
-				}
 
 			}
 			// Freed only after the native shutdown, so native code can no longer call a delegate
@@ -293,6 +286,13 @@ namespace CANopenDotNET
 			// Keeps this object reachable until the native calls above have returned, so the
 			// finalizer cannot start a second shutdown while this one is still running.
 			GC.KeepAlive(this);
+
+			// A failed native shutdown is reported only after the cleanup above, which no later
+			// call would retry.
+			if (Ret != tCopKernel.kCopSuccessful)
+			{
+				throw new cCANopenException(Ret);
+			}
 		
 		}
 		
@@ -408,20 +408,26 @@ namespace CANopenDotNET
 				// All the lazy getters lock on this, so they run one after another and also wait
 				// on any outside code that locks this instance.
 				System.Threading.Monitor.Enter(this);
-				if (m_pNMT == null)
+				try
 				{
-					// The concrete type follows the master flag at first request; an existing NMT
-					// object is never replaced later.
-					if (m_fMaster)
+					if (m_pNMT == null)
 					{
-						m_pNMT = new cNMTMaster(this);
-					}
-					else
-					{
-						m_pNMT = new cNMTSlave(this);
+						// The concrete type follows the master flag at first request; an existing NMT
+						// object is never replaced later.
+						if (m_fMaster)
+						{
+							m_pNMT = new cNMTMaster(this);
+						}
+						else
+						{
+							m_pNMT = new cNMTSlave(this);
+						}
 					}
 				}
-				System.Threading.Monitor.Exit(this);
+				finally
+				{
+					System.Threading.Monitor.Exit(this);
+				}
 			}
 			return m_pNMT;
 		}
@@ -436,11 +442,17 @@ namespace CANopenDotNET
 			if (m_pOD == null)
 			{
 				System.Threading.Monitor.Enter(this);
-				if (m_pOD == null)
+				try
 				{
-					m_pOD = new cOD(this);
+					if (m_pOD == null)
+					{
+						m_pOD = new cOD(this);
+					}
 				}
-				System.Threading.Monitor.Exit(this);
+				finally
+				{
+					System.Threading.Monitor.Exit(this);
+				}
 			}
 			return m_pOD;
 		}
@@ -455,11 +467,17 @@ namespace CANopenDotNET
 			if (m_pHeartbeatProducer == null)
 			{
 				System.Threading.Monitor.Enter(this);
-				if (m_pHeartbeatProducer == null)
+				try
 				{
-					m_pHeartbeatProducer = new cHeartbeatProducer(this);
+					if (m_pHeartbeatProducer == null)
+					{
+						m_pHeartbeatProducer = new cHeartbeatProducer(this);
+					}
 				}
-				System.Threading.Monitor.Exit(this);
+				finally
+				{
+					System.Threading.Monitor.Exit(this);
+				}
 			}
 			return m_pHeartbeatProducer;
 		}
@@ -474,11 +492,17 @@ namespace CANopenDotNET
 			if (m_pLSSMaster == null)
 			{
 				System.Threading.Monitor.Enter(this);
-				if (m_pLSSMaster == null)
+				try
 				{
-					m_pLSSMaster = new cLSSMaster(this);
+					if (m_pLSSMaster == null)
+					{
+						m_pLSSMaster = new cLSSMaster(this);
+					}
 				}
-				System.Threading.Monitor.Exit(this);
+				finally
+				{
+					System.Threading.Monitor.Exit(this);
+				}
 			}
 			return m_pLSSMaster;
 		}
@@ -493,11 +517,17 @@ namespace CANopenDotNET
 			if (m_pEmergencyConsumer == null)
 			{
 				System.Threading.Monitor.Enter(this);
-				if (m_pEmergencyConsumer == null)
+				try
 				{
-					m_pEmergencyConsumer = new cEmergencyConsumer(this);
+					if (m_pEmergencyConsumer == null)
+					{
+						m_pEmergencyConsumer = new cEmergencyConsumer(this);
+					}
 				}
-				System.Threading.Monitor.Exit(this);
+				finally
+				{
+					System.Threading.Monitor.Exit(this);
+				}
 			}
 			return m_pEmergencyConsumer;
 		}
@@ -512,11 +542,17 @@ namespace CANopenDotNET
 			if (m_pEmergencyProducer == null)
 			{
 				System.Threading.Monitor.Enter(this);
-				if (m_pEmergencyProducer == null)
+				try
 				{
-					m_pEmergencyProducer = new cEmergencyProducer(this);
+					if (m_pEmergencyProducer == null)
+					{
+						m_pEmergencyProducer = new cEmergencyProducer(this);
+					}
 				}
-				System.Threading.Monitor.Exit(this);
+				finally
+				{
+					System.Threading.Monitor.Exit(this);
+				}
 			}
 			return m_pEmergencyProducer;
 		}
@@ -591,24 +627,30 @@ namespace CANopenDotNET
 			// The lock is on the hashtable itself, the same one RemoveHeartbeatConsumer takes, so
 			// lookup and add happen as one step against concurrent removal.
 			Monitor.Enter(m_htHeartbeatConsumer);
-			// Hashtable returns null for a missing key. The key is the boxed byte node-ID, and a
-			// boxed byte never equals a boxed int of the same value, so every lookup and removal
-			// must keep using byte keys.
-			pHeartbeatConsumer = (cHeartbeatConsumer) m_htHeartbeatConsumer[bNodeId_p];
-			if (pHeartbeatConsumer == null)
+			try
 			{
-				pHeartbeatConsumer = new cHeartbeatConsumer(this, bNodeId_p, wHeartbeatTime_p);
-				// Add would throw on a duplicate key; the null check above, made under the same
-				// lock, rules that out.
-				m_htHeartbeatConsumer.Add(bNodeId_p, pHeartbeatConsumer);				
+				// Hashtable returns null for a missing key. The key is the boxed byte node-ID, and a
+				// boxed byte never equals a boxed int of the same value, so every lookup and removal
+				// must keep using byte keys.
+				pHeartbeatConsumer = (cHeartbeatConsumer) m_htHeartbeatConsumer[bNodeId_p];
+				if (pHeartbeatConsumer == null)
+				{
+					pHeartbeatConsumer = new cHeartbeatConsumer(this, bNodeId_p, wHeartbeatTime_p);
+					// Add would throw on a duplicate key; the null check above, made under the same
+					// lock, rules that out.
+					m_htHeartbeatConsumer.Add(bNodeId_p, pHeartbeatConsumer);				
+				}
+				else
+				{
+					// An existing consumer for this node gets the new heartbeat time and is returned,
+					// so one node-ID never has two consumers.
+					pHeartbeatConsumer.Configure(wHeartbeatTime_p);
+				}
 			}
-			else
+			finally
 			{
-				// An existing consumer for this node gets the new heartbeat time and is returned,
-				// so one node-ID never has two consumers.
-				pHeartbeatConsumer.Configure(wHeartbeatTime_p);
+				Monitor.Exit(m_htHeartbeatConsumer);
 			}
-			Monitor.Exit(m_htHeartbeatConsumer);
 
 			return pHeartbeatConsumer;
 		

@@ -101,7 +101,8 @@ namespace CANopenDotNET
         #region "IDisposable Support"
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing_p)
         {
-            if (Disposing_p)
+            // m_Instance is null after the first disposal, so a second Dispose does nothing.
+            if (Disposing_p && (m_Instance != null))
             {
                 DestroyInstance();
             }

@@ -147,7 +147,19 @@ namespace CANopenDotNET
 			m_delegateAsyncCallback = delegateAsyncCallback_p;
 			m_pObject = pAsyncState_p;
 			
-			ConnectToNet();
+			try
+			{
+				ConnectToNet();
+			}
+			catch
+			{
+				// Clearing the handle on failure lets the caller issue a new Begin without first
+				// ending the failed one.
+				m_WaitHandle.Close();
+				m_WaitHandle = null;
+				m_delegateAsyncCallback = null;
+				throw;
+			}
 
 			// Returning this makes the object itself the IAsyncResult the caller passes to
 			// EndConnectToNet.

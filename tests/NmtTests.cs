@@ -149,6 +149,9 @@ namespace CANopenDotNET.Tests
                     cCANopenException e = Assert.Throws<cCANopenException>(() => Node.GetNMT().ConnectToNet());
                     Assert.Equal(enumCopKernel.kInvalidNodeId, e.m_ErrorCode);
                     Assert.Equal(cCANopenException.GetErrorDescription(enumCopKernel.kInvalidNodeId), e.Message);
+                    // A Begin whose start fails leaves no pending handle, so the next Begin starts again.
+                    Assert.Throws<cCANopenException>(() => Node.GetNMT().BeginConnectToNet(null, null));
+                    Assert.Throws<cCANopenException>(() => Node.GetNMT().BeginConnectToNet(null, null));
                 }
             }
 
