@@ -518,29 +518,22 @@ partial class Module1
     internal extern unsafe static Int32 __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
     internal static Int32 TgtOsInit()
     {
-        Int32 _verdict = (Int32)1;
-        return _verdict;
+        return 1;
     }
 
     internal static Int32 TgtOsStart()
     {
-        Int32 _verdict = (Int32)1;
-        return _verdict;
+        return 1;
     }
 
     internal static Int32 TgtOsSignalEvent(Byte InstanceHandle_p, UInt32 dwThreadNr_p, UInt32 dwEventNr_p)
     {
-        Int32 _verdict;
-        _verdict = TgtOsSignalEventEx(InstanceHandle_p, dwThreadNr_p, dwEventNr_p, tTgtOsCallType.kTgtOsCallFromTask);
-        return _verdict;
+        return TgtOsSignalEventEx(InstanceHandle_p, dwThreadNr_p, dwEventNr_p, tTgtOsCallType.kTgtOsCallFromTask);
     }
 
     internal unsafe static void* TgtOsGetTaskControlBlock(Byte InstanceHandle_p, UInt32 dwThreadNr_p)
     {
-        InstanceHandle_p = InstanceHandle_p;
-        dwThreadNr_p = dwThreadNr_p;
-        void* _verdict = ((void*)((long)(0)));
-        return _verdict;
+        return null;
     }
 
     internal static void TgtOsSleep(UInt32 DelayTime_p)
@@ -550,8 +543,7 @@ partial class Module1
 
     internal static Int32 TgtOsSetCanFileDescriptor(Byte InstanceHandle_p, Int32 hCanFileDesc_p)
     {
-        Int32 _verdict = (Int32)1;
-        return _verdict;
+        return 1;
     }
 
     internal static void TgtOsShutDown()
@@ -560,13 +552,11 @@ partial class Module1
 
     internal unsafe static UInt32 TgtOsWaitForEvents(void** pEventObj_p, UInt32 dwCount_p, UInt32 dwEventMask_p, UInt32 Timeout_p)
     {
-        UInt32 dwWaitTime = 4294967295U;
-        if (Timeout_p != 4294967295U) {
+        UInt32 dwWaitTime = UInt32.MaxValue;
+        if (Timeout_p != UInt32.MaxValue) {
             dwWaitTime = Timeout_p / 10U;
         }
-        UInt32 _verdict;
-        _verdict = Module1.WaitForMultipleObjects(dwCount_p, pEventObj_p, 0, dwWaitTime);
-        return _verdict;
+        return Module1.WaitForMultipleObjects(dwCount_p, pEventObj_p, 0, dwWaitTime);
     }
 
 }
