@@ -14,24 +14,24 @@ namespace CANopenDotNET
     {
         private unsafe delegate tCopKernel DelegateCobCallback(byte InstanceHandle, tCobParam* pCobParam, uint Event_p);
         public event EventReceivedHandler EventReceived;
-        protected unsafe void raise_EventReceived(cCOB value0, Object value1)
+        protected unsafe void raise_EventReceived(cCOB pSender_p, Object pObject_p)
         {
             // Copying the event to a local first means a subscriber removed on another thread
             // between the check and the call cannot cause a null call.
             EventReceivedHandler handler = EventReceived;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(pSender_p, pObject_p);
             }
         }
         public delegate void EventReceivedHandler(cCOB pSender_p, Object pObject_p);
         public event EventReceivedHandlerLabview EventReceivedLabview;
-        protected unsafe void raise_EventReceivedLabview(int value0, int value1, byte value2, byte value3, byte value4, byte value5, byte value6, byte value7, byte value8, byte value9)
+        protected unsafe void raise_EventReceivedLabview(int dwCobId_p, int dwDlc_p, byte bData0_p, byte bData1_p, byte bData2_p, byte bData3_p, byte bData4_p, byte bData5_p, byte bData6_p, byte bData7_p)
         {
             EventReceivedHandlerLabview handler = EventReceivedLabview;
             if (handler != null)
             {
-                handler(value0, value1, value2, value3, value4, value5, value6, value7, value8, value9);
+                handler(dwCobId_p, dwDlc_p, bData0_p, bData1_p, bData2_p, bData3_p, bData4_p, bData5_p, bData6_p, bData7_p);
             }
         }
         public unsafe int CobId

@@ -16,12 +16,12 @@ namespace CANopenDotNET
         /// The delegate is copied to a local before the null check, so a subscriber removed
         /// concurrently cannot cause a null call.
         /// </summary>
-        protected unsafe void raise_EventEmergency(byte value0, short value1, byte value2, byte[] value3)
+        protected unsafe void raise_EventEmergency(byte bNodeId_p, short wErrorCode_p, byte bErrorReg_p, byte[] abUserCode_p)
         {
             EventEmergencyHandler handler = EventEmergency;
             if (handler != null)
             {
-                handler(value0, value1, value2, value3);
+                handler(bNodeId_p, wErrorCode_p, bErrorReg_p, abUserCode_p);
             }
         }
         public delegate void EventEmergencyHandler(byte bNodeId_p, short wErrorCode_p, byte bErrorReg_p, byte[] abUserCode_p);

@@ -17,14 +17,14 @@ namespace CANopenDotNET
 
         [SpecialName]
         protected void raise_EventHeartbeat(
-            [MarshalAs(UnmanagedType.U1)] byte value0,
-            enumNMTErrorControlEvent value1,
-            enumNMTState value2)
+            [MarshalAs(UnmanagedType.U1)] byte bNodeId_p,
+            enumNMTErrorControlEvent NmtmEvent_p,
+            enumNMTState NmtState_p)
         {
             cNMT.EventNmtSlaveHandler handler = EventHeartbeat;
             if (handler != null)
             {
-                handler(value0, value1, value2);
+                handler(bNodeId_p, NmtmEvent_p, NmtState_p);
             }
         }
         protected internal void RaiseHeartbeat(

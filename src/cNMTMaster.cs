@@ -21,13 +21,13 @@ namespace CANopenDotNET
 		private delegate tCopKernel DelegateCcmNmtmEventCallback(byte InstanceHandle, byte bNodeId_p, uint ErrCtrlEvent_p);
 
 		// This function causes the <c>EventNmtSlave</c>-event to be raised.
-		protected void raise_EventNmtSlave(byte value0, enumNMTErrorControlEvent value1, enumNMTState value2)
+		protected void raise_EventNmtSlave(byte bNodeId_p, enumNMTErrorControlEvent NmtmEvent_p, enumNMTState NmtState_p)
 		{
 			EventNmtSlaveHandler ev = null;
 			ev = EventNmtSlave;
 			if (ev != null)
 			{
-				ev(value0, value1, value2);
+				ev(bNodeId_p, NmtmEvent_p, NmtState_p);
 			}
 		}
 
@@ -42,7 +42,7 @@ namespace CANopenDotNET
 		/// <param name="Instance_p">a valid cCANopen object handle</param>
 		protected internal cNMTMaster(cCANopen Instance_p) : base(Instance_p)
 		{
-			bool bInitFinished = false;
+			bool fInitFinished = false;
 
 			try
 			{
@@ -50,12 +50,12 @@ namespace CANopenDotNET
 				m_delegateCcmNmtmEventCallback = this.NmtmEventCallback;
 				GCHandle hDelegate = GCHandle.Alloc(m_delegateCcmNmtmEventCallback);
 				m_gchDelegate = hDelegate;
-				bInitFinished = true;
+				fInitFinished = true;
 			}
 			finally
 			{
 				// Failed to initialize -> Release ressources.
-				if (bInitFinished == false)
+				if (!fInitFinished)
 				{
 					base.Dispose(true);
 				}
@@ -96,11 +96,11 @@ namespace CANopenDotNET
 		/// <summary>
 		/// This function releases all resources of the NMT Master object.
 		/// </summary>
-		/// <param name="A_0">if set to <c>true</c> [A_0] explicit release, else garbage collector called.</param>
+		/// <param name="fDisposing_p">if set to <c>true</c> explicit release, else garbage collector called.</param>
 		[HandleProcessCorruptedStateExceptions()]
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool fDisposing_p)
 		{
-			if (A_0 == true)
+			if (fDisposing_p)
 			{
 				try
 				{

@@ -25,13 +25,13 @@ namespace CANopenDotNET
 		public event EventNmtCommandHandler EventNmtCommand;
 
 		// This function causes the <c>EventNmtCommand</c>-event to be raised.
-		protected void raise_EventNmtCommand(enumNMTCommand value0)
+		protected void raise_EventNmtCommand(enumNMTCommand NmtCommand_p)
 		{
 			EventNmtCommandHandler ev = null;
 			ev = EventNmtCommand;
 			if (ev != null)
 			{
-				ev(value0);
+				ev(NmtCommand_p);
 			}
 		}
 
@@ -51,29 +51,26 @@ namespace CANopenDotNET
 		/// <returns/>
 		protected internal tCopKernel NmtsEventCallback(uint NmtCommand_p)
 		{
-			tCopKernel copKernel_returnValue;
-			cCANopenException eX = null;
-			copKernel_returnValue = tCopKernel.kErrOk;
+			tCopKernel Ret = tCopKernel.kErrOk;
 			try
 			{
-				raise_EventNmtCommand(((enumNMTCommand)(NmtCommand_p)));
+				raise_EventNmtCommand((enumNMTCommand)NmtCommand_p);
 			}
-			catch(cCANopenException ex_tmp)
+			catch (cCANopenException Ex)
 			{
-				eX = ex_tmp;
-				copKernel_returnValue = ((tCopKernel)(eX.m_ErrorCode));
+				Ret = (tCopKernel)Ex.m_ErrorCode;
 			}
-			return copKernel_returnValue;
+			return Ret;
 		}
 
 		/// <summary>
 		/// This function releases all resources of the NMT Slave object.
 		/// </summary>
-		/// <param name="A_0">if set to <c>true</c> [A_0] explicit release, else garbage collector called.</param>
+		/// <param name="fDisposing_p">if set to <c>true</c> explicit release, else garbage collector called.</param>
 		[HandleProcessCorruptedStateExceptions()]
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool fDisposing_p)
 		{
-			if (A_0 == true)
+			if (fDisposing_p)
 			{
 				try
 				{

@@ -38,19 +38,19 @@ namespace CANopenDotNET
 
         [SpecialName]
         protected void raise_EventSdoFinished(
-            object value0,
-            [MarshalAs(UnmanagedType.U1)] byte value1,
-            object value2,
-            enumSDOState value3,
-            int value4,
-            [MarshalAs(UnmanagedType.U4)] int value5)
+            object Sender_p,
+            [MarshalAs(UnmanagedType.U1)] byte bServerNodeId_p,
+            object pObject_p,
+            enumSDOState SdoState_p,
+            int dwAbortCode_p,
+            [MarshalAs(UnmanagedType.U4)] int dwTransmittedBytes_p)
         {
             // Copying the event into a local first means a handler removed on another thread
             // between the null test and the call cannot cause a NullReferenceException.
             EventSdoFinishedHandler handler = EventSdoFinished;
             if (handler != null)
             {
-                handler(value0, value1, value2, value3, value4, value5);
+                handler(Sender_p, bServerNodeId_p, pObject_p, SdoState_p, dwAbortCode_p, dwTransmittedBytes_p);
             }
         }
 
@@ -69,18 +69,18 @@ namespace CANopenDotNET
             int dwAbortCode_p);
         [SpecialName]
         protected void raise_EventNetworkIndFinished(
-            object value0,
-            [MarshalAs(UnmanagedType.U1)] byte value1,
-            short value2,
-            [MarshalAs(UnmanagedType.U1)] byte value3,
-            enumSDOState value4,
-            int value5)
+            object Sender_p,
+            [MarshalAs(UnmanagedType.U1)] byte bServerNodeId_p,
+            short wNetworkId_p,
+            [MarshalAs(UnmanagedType.U1)] byte bRemoteServerNodeId_p,
+            enumSDOState SdoState_p,
+            int dwAbortCode_p)
         {
             // Same local-copy pattern as raise_EventSdoFinished, for the same reason.
             EventNetworkIndFinishedHandler handler = EventNetworkIndFinished;
             if (handler != null)
             {
-                handler(value0, value1, value2, value3, value4, value5);
+                handler(Sender_p, bServerNodeId_p, wNetworkId_p, bRemoteServerNodeId_p, SdoState_p, dwAbortCode_p);
             }
         }
         #endregion
