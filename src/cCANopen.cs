@@ -215,32 +215,32 @@ namespace CANopenDotNET
 			// of them before the native instance goes down.
 			if (m_pNMT != null)
 			{
-				((IDisposable)m_pNMT).Dispose();
+				m_pNMT.Dispose();
 			}
 
 			if (m_pOD != null)
 			{
-				((IDisposable)m_pOD).Dispose();
+				m_pOD.Dispose();
 			}
 
 			if (m_pHeartbeatProducer != null)
 			{
-				((IDisposable)m_pHeartbeatProducer).Dispose();
+				m_pHeartbeatProducer.Dispose();
 			}
 
 			if (m_pLSSMaster != null)
 			{
-				((IDisposable)m_pLSSMaster).Dispose();
+				m_pLSSMaster.Dispose();
 			}
 
 			if (m_pEmergencyConsumer != null)
 			{
-				((IDisposable)m_pEmergencyConsumer).Dispose();
+				m_pEmergencyConsumer.Dispose();
 			}
 
 			if (m_pEmergencyProducer != null)
 			{
-				((IDisposable)m_pEmergencyProducer).Dispose();
+				m_pEmergencyProducer.Dispose();
 			}
 
 			// Runs only after every child object has been disposed.
@@ -257,7 +257,7 @@ namespace CANopenDotNET
 		
 			// Only handles 0 to 15 reach the native shutdown; 0xFF or any larger value skips it,
 			// so a second call does not repeat this part.
-			if ((m_InstanceHdl != 0xFF) && (m_InstanceHdl < 16))
+			if ((m_InstanceHdl != 0xFF) && (m_InstanceHdl < GetMaxInstances()))
 			{ 
 				
 				Ret = Module1.CcmShutDownCANopen(m_InstanceHdl);
@@ -311,10 +311,9 @@ namespace CANopenDotNET
 		protected void raise_EventError(object Sender_p, enumCopKernel ErrorCode_p, object pArg_p)
 		{
 			// Copy to a temporary variable to be thread-safe.
-			EventErrorHandler ObjectEventHandler = null;
 			// With a local copy, a handler removed on another thread between the null test and the
 			// call cannot cause a NullReferenceException.
-			ObjectEventHandler = EventError;
+			EventErrorHandler ObjectEventHandler = EventError;
 			if (ObjectEventHandler != null)
 			{
 				ObjectEventHandler(Sender_p, ErrorCode_p, pArg_p);
@@ -339,10 +338,9 @@ namespace CANopenDotNET
 		protected void raise_EventErrorLabview(enumCopKernel ErrorCode_p)
 		{
 			// Copy to a temporary variable to be thread-safe.
-			EventErrorHandlerLabview ObjectEventHandlerLabview = null;
 			// Same copy-then-test pattern; Labview handlers receive only the error code, with no
 			// sender or argument.
-			ObjectEventHandlerLabview = EventErrorLabview;
+			EventErrorHandlerLabview ObjectEventHandlerLabview = EventErrorLabview;
 			if (ObjectEventHandlerLabview != null)
 			{
 				ObjectEventHandlerLabview(ErrorCode_p);
@@ -570,12 +568,9 @@ namespace CANopenDotNET
 		/// <returns>A new SDO object.</returns>
 		public cSDO CreateSDO(byte bServerNodeId_p, short wClientIndex_p, int dwRxCanId_p, int dwTxCanId_p, int dwTimeOut_p, short wNetworkId_p, byte bRemoteNodeId_p)
 		{
-			cSDO pSDO = null;
-
 			// Every call makes a new SDO object and this class keeps no reference to it, so the
 			// caller holds its only reference.
-			pSDO = new cSDO(this, bServerNodeId_p, wClientIndex_p, dwRxCanId_p, dwTxCanId_p, dwTimeOut_p, wNetworkId_p, bRemoteNodeId_p);
-			return pSDO;
+			return new cSDO(this, bServerNodeId_p, wClientIndex_p, dwRxCanId_p, dwTxCanId_p, dwTimeOut_p, wNetworkId_p, bRemoteNodeId_p);
 		}
 
 		/// <summary>
@@ -589,11 +584,8 @@ namespace CANopenDotNET
 		/// <returns>A new SDO object.</returns>
 		public cSDO CreateSDO(byte bServerNodeId_p, short wClientIndex_p, int dwRxCanId_p, int dwTxCanId_p, int dwTimeOut_p)
 		{
-			cSDO pSDO = null;
-
 			// The cSDO constructor without network-ID and remote node arguments is used here.
-			pSDO = new cSDO(this, bServerNodeId_p, wClientIndex_p, dwRxCanId_p, dwTxCanId_p, dwTimeOut_p);
-			return pSDO;
+			return new cSDO(this, bServerNodeId_p, wClientIndex_p, dwRxCanId_p, dwTxCanId_p, dwTimeOut_p);
 		}
 
 		/// <summary>
@@ -606,11 +598,8 @@ namespace CANopenDotNET
 		/// <returns>A new SDO object.</returns>
 		public cSDO CreateSDO(byte bServerNodeId_p, short wClientIndex_p, int dwRxCanId_p, int dwTxCanId_p)
 		{
-			cSDO pSDO = null;
-
 			// Passes 0 as the timeout for this overload without a timeout.
-			pSDO = new cSDO(this, bServerNodeId_p, wClientIndex_p, dwRxCanId_p, dwTxCanId_p, 0);
-			return pSDO;
+			return new cSDO(this, bServerNodeId_p, wClientIndex_p, dwRxCanId_p, dwTxCanId_p, 0);
 		}
 		
 		/// <summary>
@@ -623,7 +612,6 @@ namespace CANopenDotNET
 		{
 			cHeartbeatConsumer pHeartbeatConsumer=null;
 
-			pHeartbeatConsumer = null;
 			// The lock is on the hashtable itself, the same one RemoveHeartbeatConsumer takes, so
 			// lookup and add happen as one step against concurrent removal.
 			Monitor.Enter(m_htHeartbeatConsumer);
@@ -666,11 +654,8 @@ namespace CANopenDotNET
 		/// <returns>A new COB object.</returns>
 		public cCOB CreateCOB(int dwCobId_p, enumCobType CobType_p, System.Object pObject_p, int dwCycleTime_p)
 		{
-			cCOB pCOB=null;
-
 			// A new COB object on every call; nothing is cached.
-			pCOB = new cCOB(this, dwCobId_p, CobType_p, pObject_p, dwCycleTime_p);
-			return pCOB;
+			return new cCOB(this, dwCobId_p, CobType_p, pObject_p, dwCycleTime_p);
 		}
 		
 		/// <summary>
@@ -682,12 +667,9 @@ namespace CANopenDotNET
 		/// <returns>A new COB object.</returns>
 		public cCOB CreateCOB(int dwCobId_p, enumCobType CobType_p, System.Object pObject_p)
 		{
-			cCOB pCOB=null;
-
 			// Passes 0 as the cycle time, the value the parameter summary gives for COBs that are
 			// not frequency-based PDOs.
-			pCOB = new cCOB(this, dwCobId_p, CobType_p, pObject_p, 0);
-			return pCOB;
+			return new cCOB(this, dwCobId_p, CobType_p, pObject_p, 0);
 		}
 		
 
@@ -880,7 +862,7 @@ namespace CANopenDotNET
 		protected internal byte GetInstanceHdl()
 		{
 			// Rejects both the 0xFF no-instance value and anything beyond the 16-instance limit.
-			if (m_InstanceHdl >= 16)
+			if (m_InstanceHdl >= GetMaxInstances())
 			{
 				throw new cCANopenException(enumCopKernel.kIllegalInstance);
 			}
@@ -896,7 +878,7 @@ namespace CANopenDotNET
 		{
 			_tag_tCcmInstanceInfo* pInfo;
 
-			if (m_InstanceHdl >= 16)
+			if (m_InstanceHdl >= GetMaxInstances())
 			{
 				throw new cCANopenException(enumCopKernel.kIllegalInstance);
 			}

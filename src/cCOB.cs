@@ -40,9 +40,7 @@ namespace CANopenDotNET
             {
                 // Reads only the first 16 bits of the native parameter block as unsigned, so the
                 // result is always between 0 and 65535 even though the property is int.
-                int result = *((ushort*)m_pCobParam);
-
-                return result;
+                return *((ushort*)m_pCobParam);
             }
         }
         public delegate void EventReceivedHandlerLabview(int cobid, int dlc, byte data0, byte data1, byte data2, byte data3, byte data4, byte data5, byte data6, byte data7);
@@ -50,9 +48,7 @@ namespace CANopenDotNET
         {
             get
             {
-                int result = m_dwTime;
-
-                return result;
+                return m_dwTime;
             }
         }
         protected cCANopen m_Instance;
@@ -114,8 +110,7 @@ namespace CANopenDotNET
         {
             if (m_pCobParam != null)
             {
-                IntPtr pParam = new IntPtr((void*)(m_pCobParam));
-                Marshal.FreeHGlobal(pParam);
+                Marshal.FreeHGlobal((IntPtr)m_pCobParam);
                 m_pCobParam = null;
             }
             if (m_gchDelegate.IsAllocated)

@@ -47,7 +47,7 @@ namespace CANopenDotNET
             tCopKernel Ret = StartInquireIdentity();
             if (Ret == tCopKernel.kCopSuccessful)
             {
-                return (IAsyncResult)this;
+                return this;
             }
             // Clearing the handle on failure lets the caller issue a new Begin without first
             // ending the failed one.
@@ -67,7 +67,7 @@ namespace CANopenDotNET
             tCopKernel Ret = StartConfigureSlave();
             if (Ret == tCopKernel.kCopSuccessful)
             {
-                return (IAsyncResult)this;
+                return this;
             }
             m_WaitHandle.Close();
             m_WaitHandle = null;
@@ -86,7 +86,7 @@ namespace CANopenDotNET
             tCopKernel Ret = StartConfigureSlave();
             if (Ret == tCopKernel.kCopSuccessful)
             {
-                return (IAsyncResult)this;
+                return this;
             }
             m_WaitHandle.Close();
             m_WaitHandle = null;
@@ -97,18 +97,14 @@ namespace CANopenDotNET
         {
             get
             {
-                Object result = m_pObject;
-
-                return result;
+                return m_pObject;
             }
         }
         public virtual WaitHandle AsyncWaitHandle
         {
             get
             {
-                WaitHandle result = m_WaitHandle;
-
-                return result;
+                return m_WaitHandle;
             }
         }
         public virtual bool CompletedSynchronously
@@ -118,9 +114,7 @@ namespace CANopenDotNET
             {
                 // Always false, because completion is only ever signalled through the wait handle
                 // or the callback after the Begin call has returned.
-                bool result = false;
-
-                return result;
+                return false;
             }
         }
         public virtual bool IsCompleted
@@ -130,9 +124,7 @@ namespace CANopenDotNET
             {
                 // WaitOne with a zero timeout polls without blocking. No handle at all also counts
                 // as completed.
-                bool result = m_WaitHandle == null || m_WaitHandle.WaitOne(0, false);
-
-                return result;
+                return m_WaitHandle == null || m_WaitHandle.WaitOne(0, false);
             }
         }
         /// <summary>
@@ -150,7 +142,7 @@ namespace CANopenDotNET
                 m_WaitHandle.Set();
                 if (m_delegateAsyncCallback != null)
                 {
-                    m_delegateAsyncCallback((IAsyncResult)this);
+                    m_delegateAsyncCallback(this);
                 }
             }
         }
@@ -294,7 +286,7 @@ namespace CANopenDotNET
             m_WaitHandle.Set();
             if (m_delegateAsyncCallback != null)
             {
-                m_delegateAsyncCallback((IAsyncResult)this);
+                m_delegateAsyncCallback(this);
             }
         }
         protected void SetupWaitHandle(AsyncCallback delegateAsyncCallback_p, Object pAsyncState_p)

@@ -81,7 +81,7 @@ namespace CANopenDotNET
 				// WaitOne(0) only polls and does not block. The result is true when no operation
 				// is pending (no handle) or when the handle has been set, and false only while a
 				// Begin is waiting for its signal.
-				return ((m_WaitHandle != null) && ! m_WaitHandle.WaitOne(0, false)) ? false : true;
+				return (m_WaitHandle == null) || m_WaitHandle.WaitOne(0, false);
 			}
 		}
 
@@ -107,8 +107,7 @@ namespace CANopenDotNET
 		protected void raise_EventNmt(enumNMTEvent NmtEvent_p, enumNMTState NmtState_p)
 		{
 			// Copy to a temporary variable to be thread-safe.
-			EventNmtHandler ObjectEventHandler = null;
-			ObjectEventHandler = EventNmt;
+			EventNmtHandler ObjectEventHandler = EventNmt;
 			if (ObjectEventHandler != null)
 			{
 				ObjectEventHandler(NmtEvent_p, NmtState_p);

@@ -23,8 +23,7 @@ namespace CANopenDotNET
 		// This function causes the <c>EventNmtSlave</c>-event to be raised.
 		protected void raise_EventNmtSlave(byte bNodeId_p, enumNMTErrorControlEvent NmtmEvent_p, enumNMTState NmtState_p)
 		{
-			EventNmtSlaveHandler ev = null;
-			ev = EventNmtSlave;
+			EventNmtSlaveHandler ev = EventNmtSlave;
 			if (ev != null)
 			{
 				ev(bNodeId_p, NmtmEvent_p, NmtState_p);
@@ -48,8 +47,7 @@ namespace CANopenDotNET
 			{
 				// create delegate and save the unique pointer
 				m_delegateCcmNmtmEventCallback = this.NmtmEventCallback;
-				GCHandle hDelegate = GCHandle.Alloc(m_delegateCcmNmtmEventCallback);
-				m_gchDelegate = hDelegate;
+				m_gchDelegate = GCHandle.Alloc(m_delegateCcmNmtmEventCallback);
 				fInitFinished = true;
 			}
 			finally

@@ -27,8 +27,7 @@ namespace CANopenDotNET
 		// This function causes the <c>EventNmtCommand</c>-event to be raised.
 		protected void raise_EventNmtCommand(enumNMTCommand NmtCommand_p)
 		{
-			EventNmtCommandHandler ev = null;
-			ev = EventNmtCommand;
+			EventNmtCommandHandler ev = EventNmtCommand;
 			if (ev != null)
 			{
 				ev(NmtCommand_p);

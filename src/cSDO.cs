@@ -430,7 +430,7 @@ namespace CANopenDotNET
             NetworkParam.m_wNetworkId = (ushort)wNetworkId_p;
             NetworkParam.m_bRemoteNodeId = bRemoteServerNodeId_p;
             NetworkParam.m_dwTimeout = (uint)dwTimeOut_p;
-            NetworkParam.m_fpCbFinished = Marshal.GetFunctionPointerForDelegate(m_delegateSdocCbNetworIndFinished);
+            NetworkParam.m_fpCbFinished = Marshal.GetFunctionPointerForDelegate(m_delegateSdocCbNetworkIndFinished);
             m_SdoState = enumSDOState.kRunning;
             tCopKernel Ret = Module1.SdocIndicateNetwork(m_Instance.GetInstancePtr()->m_pSdocInstance, &NetworkParam);
             if (Ret != tCopKernel.kCopSuccessful)
@@ -536,8 +536,7 @@ namespace CANopenDotNET
             /// </summary>
             public static string GetMessage(int dwAbortCode_p)
             {
-                string GetMessageRet = default(string);
-                GetMessageRet = null;
+                string GetMessageRet;
                 switch (dwAbortCode_p)
                 {
                     case Successful:
@@ -681,7 +680,7 @@ namespace CANopenDotNET
         //delegate must be declared to prevent GC from
         //     collecting the delegate object!
         private DelegateSdocCbFinished m_delegateSdocCbTransferFinished;
-        private DelegateSdocCbFinished m_delegateSdocCbNetworIndFinished;
+        private DelegateSdocCbFinished m_delegateSdocCbNetworkIndFinished;
 
         /// <summary>
         /// DestroyInstance frees these handles only when IsAllocated is true, so a handle that was
@@ -707,10 +706,9 @@ namespace CANopenDotNET
         private unsafe void DestroyInstance()
         {
             //free transfer parameters
-            IntPtr p = new IntPtr(m_pTransferParam);
             // FreeHGlobal ignores IntPtr.Zero, so calling this again after the pointer is cleared
             // below does nothing.
-            Marshal.FreeHGlobal(p);
+            Marshal.FreeHGlobal((IntPtr)m_pTransferParam);
             m_pTransferParam = null;
             // Freeing an unallocated GCHandle throws InvalidOperationException, hence the
             // IsAllocated checks.
@@ -783,8 +781,8 @@ namespace CANopenDotNET
 
             m_delegateSdocCbTransferFinished = new DelegateSdocCbFinished(SdocCbTransferFinished);
             m_gchDelegateCbTransferFinished = GCHandle.Alloc(m_delegateSdocCbTransferFinished);
-            m_delegateSdocCbNetworIndFinished = new DelegateSdocCbFinished(SdocCbNetworkIndFinished);
-            m_gchDelegateCbNetworkIndFinished = GCHandle.Alloc(m_delegateSdocCbNetworIndFinished);
+            m_delegateSdocCbNetworkIndFinished = new DelegateSdocCbFinished(SdocCbNetworkIndFinished);
+            m_gchDelegateCbNetworkIndFinished = GCHandle.Alloc(m_delegateSdocCbNetworkIndFinished);
 
             m_pTransferParam = (_tagSdocTransferParam*)Marshal.AllocHGlobal(sizeof(_tagSdocTransferParam));
             *m_pTransferParam = new _tagSdocTransferParam();
