@@ -1,5 +1,5 @@
 /*
- * Manages one local CANopen node on top of the native stack reached through Module1. The
+ * Manages one local CANopen node on top of the native stack reached through NativeMethods. The
  * constructors only record the node-ID, baud index, master flag, identity and driver parameters,
  * and they leave m_InstanceHdl at 0xFF until a native instance exists. Child service objects (NMT,
  * OD, heartbeat producer, LSS master, emergency consumer and producer) are created lazily on first
@@ -260,7 +260,7 @@ namespace CANopenDotNET
 			if ((m_InstanceHdl != 0xFF) && (m_InstanceHdl < GetMaxInstances()))
 			{ 
 				
-				Ret = Module1.CcmShutDownCANopen(m_InstanceHdl);
+				Ret = NativeMethods.CcmShutDownCANopen(m_InstanceHdl);
 				// The handle is cleared before the result is checked, so even a failed native
 				// shutdown leaves the object marked as having no instance and later calls do not
 				// retry it.
@@ -373,7 +373,7 @@ namespace CANopenDotNET
 		{
 			// The packed value holds major in the low byte, minor in the next byte and release in
 			// the upper 16 bits; for example 0x00050302 gives major 2, minor 3 and release 5.
-			uint Version = Module1.CopGetStackVersion();
+			uint Version = NativeMethods.CopGetStackVersion();
 
 			Version_p.m_bMajor = (byte) Version;
 			Version_p.m_bMinor = (byte)(Version >> 8);
@@ -883,7 +883,7 @@ namespace CANopenDotNET
 				throw new cCANopenException(enumCopKernel.kIllegalInstance);
 			}
 			// Returns a raw pointer into native memory that the GC does not track.
-			pInfo = Module1.CcmGetInstancePtr(m_InstanceHdl);
+			pInfo = NativeMethods.CcmGetInstancePtr(m_InstanceHdl);
 			// Keeps this object alive until the native call has returned, so the finalizer cannot
 			// shut the instance down during the call.
 			GC.KeepAlive(this);
@@ -950,7 +950,7 @@ namespace CANopenDotNET
 				InitParam.m_pszDevName = pszDevName;
 				InitParam.m_pszHwVersion = pszHwVersion;
 				InitParam.m_pszSwVersion = pszSwVersion;
-				Ret = Module1.CcmInitCANopen(pInstanceHdl, &InitParam, 1);
+				Ret = NativeMethods.CcmInitCANopen(pInstanceHdl, &InitParam, 1);
 			}
 			if (Ret != tCopKernel.kCopSuccessful)
 			{
@@ -965,8 +965,8 @@ namespace CANopenDotNET
 		{
 			if (!m_fOneInstanceInited)
 			{
-				Module1.TgtOsInit();
-				Module1.TgtOsStart();
+				NativeMethods.TgtOsInit();
+				NativeMethods.TgtOsStart();
 				m_fOneInstanceInited = true;
 			}
 		}
@@ -1031,7 +1031,7 @@ namespace CANopenDotNET
 			Monitor.Exit(m_htHeartbeatConsumer);
 			if (pHeartbeatConsumer != null)
 			{
-				Module1.HbcGetNodeState(GetInstancePtr()->m_pHbcInstance, bNodeId_p, &bNodeState);
+				NativeMethods.HbcGetNodeState(GetInstancePtr()->m_pHbcInstance, bNodeId_p, &bNodeState);
 				pHeartbeatConsumer.RaiseHeartbeat((enumNMTErrorControlEvent)ErrCtrlEvent_p, (enumNMTState)bNodeState);
 			}
 			return tCopKernel.kCopSuccessful;

@@ -70,7 +70,7 @@ namespace CANopenDotNET
             m_delegateCobCallback = new DelegateCobCallback(CobCallback);
             m_gchDelegate = GCHandle.Alloc(m_delegateCobCallback);
             m_pCobParam->m_fpCobCallback = Marshal.GetFunctionPointerForDelegate(m_delegateCobCallback);
-            tCopKernel Ret = Module1.CobDefine(Instance_p.GetInstancePtr()->m_pCobInstance, m_pCobParam);
+            tCopKernel Ret = NativeMethods.CobDefine(Instance_p.GetInstancePtr()->m_pCobInstance, m_pCobParam);
             if (Ret != tCopKernel.kCopSuccessful)
             {
                 SafeFree();
@@ -94,7 +94,7 @@ namespace CANopenDotNET
             {
                 if (m_pCobParam != null)
                 {
-                    Module1.CobUndefine(m_Instance.GetInstancePtr()->m_pCobInstance, (ushort)CobId);
+                    NativeMethods.CobUndefine(m_Instance.GetInstancePtr()->m_pCobInstance, (ushort)CobId);
                 }
             }
             finally

@@ -54,7 +54,7 @@ namespace CANopenDotNET
             for (bSubIndex = 1; bSubIndex <= 8; bSubIndex++)
             {
                 dwSize = sizeof(uint);
-                Module1.ObdReadEntry(pObdInstance, 0x1016, bSubIndex, &dwValue, &dwSize);
+                NativeMethods.ObdReadEntry(pObdInstance, 0x1016, bSubIndex, &dwValue, &dwSize);
                 if (((dwValue >> 16) & 0xFF) == m_bNodeId)
                 {
                     break;
@@ -62,12 +62,12 @@ namespace CANopenDotNET
             }
             if (bSubIndex > 8)
             {
-                Ret = Module1.HbcGetNextFreeConsumer(m_Instance.GetInstancePtr()->m_pHbcInstance, &bSubIndex);
+                Ret = NativeMethods.HbcGetNextFreeConsumer(m_Instance.GetInstancePtr()->m_pHbcInstance, &bSubIndex);
             }
             if (Ret == tCopKernel.kCopSuccessful)
             {
                 dwValue = ((uint)m_bNodeId << 16) | (ushort)wHeartbeatTime_p;
-                Ret = Module1.ObdWriteEntry(pObdInstance, 0x1016, bSubIndex, &dwValue, sizeof(uint));
+                Ret = NativeMethods.ObdWriteEntry(pObdInstance, 0x1016, bSubIndex, &dwValue, sizeof(uint));
             }
             if (Ret != tCopKernel.kCopSuccessful)
             {

@@ -19,7 +19,7 @@ namespace CANopenDotNET
         public unsafe void Configure(short wHeartbeatTime_p)
         {
             ushort wHeartbeatTime = (ushort)wHeartbeatTime_p;
-            tCopKernel Ret = Module1.ObdWriteEntry(m_Instance.GetInstancePtr()->m_pObdInstance, 0x1017, 0, &wHeartbeatTime, sizeof(ushort));
+            tCopKernel Ret = NativeMethods.ObdWriteEntry(m_Instance.GetInstancePtr()->m_pObdInstance, 0x1017, 0, &wHeartbeatTime, sizeof(ushort));
             if (Ret != tCopKernel.kCopSuccessful)
             {
                 throw new cCANopenException(Ret);

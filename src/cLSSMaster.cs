@@ -199,10 +199,10 @@ namespace CANopenDotNET
             {
                 bCommand++;
             }
-            tCopKernel Ret = Module1.LssmSwitchModeGlobal(pLssmInstance, (uint)enumLSSMode.kConfiguration);
+            tCopKernel Ret = NativeMethods.LssmSwitchModeGlobal(pLssmInstance, (uint)enumLSSMode.kConfiguration);
             if (Ret == tCopKernel.kCopSuccessful)
             {
-                Ret = Module1.LssmInquireIdentity(pLssmInstance, bCommand);
+                Ret = NativeMethods.LssmInquireIdentity(pLssmInstance, bCommand);
             }
             return Ret;
         }
@@ -218,10 +218,10 @@ namespace CANopenDotNET
             if (m_ConfigureState == enumLSSConfigureState.kIdle)
             {
                 m_ConfigureState = enumLSSConfigureState.kNodeId;
-                Ret = Module1.LssmSwitchModeGlobal(pLssmInstance, (uint)enumLSSMode.kConfiguration);
+                Ret = NativeMethods.LssmSwitchModeGlobal(pLssmInstance, (uint)enumLSSMode.kConfiguration);
                 if (Ret == tCopKernel.kCopSuccessful)
                 {
-                    Ret = Module1.LssmConfigureNodeId(pLssmInstance, m_bNodeId);
+                    Ret = NativeMethods.LssmConfigureNodeId(pLssmInstance, m_bNodeId);
                 }
             }
             else if ((m_ConfigureState == enumLSSConfigureState.kNodeId) && (m_pBitTiming != null))
@@ -231,22 +231,22 @@ namespace CANopenDotNET
                 LssmBitTiming.m_bTableSelector = BitTiming.m_bTableSelector;
                 LssmBitTiming.m_bTableIndex = BitTiming.m_bTableIndex;
                 m_ConfigureState = enumLSSConfigureState.kConfigureBitTiming;
-                Ret = Module1.LssmConfigureBitTiming(pLssmInstance, &LssmBitTiming);
+                Ret = NativeMethods.LssmConfigureBitTiming(pLssmInstance, &LssmBitTiming);
             }
             else if (m_ConfigureState == enumLSSConfigureState.kConfigureBitTiming)
             {
                 m_ConfigureState = enumLSSConfigureState.kActivateBitTiming;
-                Ret = Module1.LssmActivateBitTiming(pLssmInstance, m_wSwitchDelay);
+                Ret = NativeMethods.LssmActivateBitTiming(pLssmInstance, m_wSwitchDelay);
             }
             else if (m_fStore && (m_ConfigureState != enumLSSConfigureState.kStore))
             {
                 m_ConfigureState = enumLSSConfigureState.kStore;
-                Ret = Module1.LssmStoreConfiguration(pLssmInstance);
+                Ret = NativeMethods.LssmStoreConfiguration(pLssmInstance);
             }
             else
             {
                 m_ConfigureState = enumLSSConfigureState.kIdle;
-                Ret = Module1.LssmSwitchModeGlobal(pLssmInstance, (uint)enumLSSMode.kOperation);
+                Ret = NativeMethods.LssmSwitchModeGlobal(pLssmInstance, (uint)enumLSSMode.kOperation);
             }
             return Ret;
         }
@@ -276,7 +276,7 @@ namespace CANopenDotNET
                         return;
                     }
                 }
-                Module1.LssmSwitchModeGlobal(m_Instance.GetInstancePtr()->m_pLssmInstance, (uint)enumLSSMode.kOperation);
+                NativeMethods.LssmSwitchModeGlobal(m_Instance.GetInstancePtr()->m_pLssmInstance, (uint)enumLSSMode.kOperation);
             }
             else if (Ret_p == tCopKernel.kCopSuccessful)
             {

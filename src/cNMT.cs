@@ -287,7 +287,7 @@ namespace CANopenDotNET
 		/// </summary>
 		private unsafe tCopKernel NmtEventCallback(byte InstanceHandle, uint NmtEvent_p)
 		{
-			enumNMTState NmtState = (enumNMTState)Module1.ObdGetNodeState(m_Instance.GetInstancePtr()->m_pObdInstance);
+			enumNMTState NmtState = (enumNMTState)NativeMethods.ObdGetNodeState(m_Instance.GetInstancePtr()->m_pObdInstance);
 			AsyncCallback delegateAsyncCallback = m_delegateAsyncCallback;
 
 			raise_EventNmt((enumNMTEvent)NmtEvent_p, NmtState);

@@ -66,7 +66,7 @@ namespace CANopenDotNET
 		private unsafe tCopKernel NmtmEventCallback(byte InstanceHandle, byte bNodeId_p, uint ErrCtrlEvent_p)
 		{
 			tNmtmSlaveInfo SlaveInfo = new tNmtmSlaveInfo();
-			Module1.NmtmGetSlaveInfo(m_Instance.GetInstancePtr()->m_pNmtmInstance, bNodeId_p, &SlaveInfo);
+			NativeMethods.NmtmGetSlaveInfo(m_Instance.GetInstancePtr()->m_pNmtmInstance, bNodeId_p, &SlaveInfo);
 			raise_EventNmtSlave(bNodeId_p, (enumNMTErrorControlEvent)ErrCtrlEvent_p, (enumNMTState)SlaveInfo.m_bNodeState);
 			return tCopKernel.kCopSuccessful;
 		}

@@ -432,7 +432,7 @@ namespace CANopenDotNET
             NetworkParam.m_dwTimeout = (uint)dwTimeOut_p;
             NetworkParam.m_fpCbFinished = Marshal.GetFunctionPointerForDelegate(m_delegateSdocCbNetworkIndFinished);
             m_SdoState = enumSDOState.kRunning;
-            tCopKernel Ret = Module1.SdocIndicateNetwork(m_Instance.GetInstancePtr()->m_pSdocInstance, &NetworkParam);
+            tCopKernel Ret = NativeMethods.SdocIndicateNetwork(m_Instance.GetInstancePtr()->m_pSdocInstance, &NetworkParam);
             if (Ret != tCopKernel.kCopSuccessful)
             {
                 m_SdoState = enumSDOState.kNotActive;
@@ -769,7 +769,7 @@ namespace CANopenDotNET
             SdocParam.m_dwTimeout = (uint)dwTimeOut_p;
             SdocParam.m_wNetworkId = (ushort)wNetworkId_p;
             SdocParam.m_bRemoteNodeId = bRemoteNodeId_p;
-            tCopKernel Ret = Module1.SdocDefineClient(Instance_p.GetInstancePtr()->m_pSdocInstance, &SdocParam);
+            tCopKernel Ret = NativeMethods.SdocDefineClient(Instance_p.GetInstancePtr()->m_pSdocInstance, &SdocParam);
             if (Ret != tCopKernel.kCopSuccessful)
             {
                 throw new cCANopenException(Ret);
@@ -838,7 +838,7 @@ namespace CANopenDotNET
                 Type_p = enumSDOType.kSegment;
             }
             pTransferParam_p->m_bSdoType = (byte)Type_p;
-            return Module1.SdocInitTransfer(m_Instance.GetInstancePtr()->m_pSdocInstance, pTransferParam_p);
+            return NativeMethods.SdocInitTransfer(m_Instance.GetInstancePtr()->m_pSdocInstance, pTransferParam_p);
         }
 
         private unsafe void SdocCbTransferFinished(byte InstanceHandle, _tagSdocCbFinishParam* pParamList_p)
@@ -890,7 +890,7 @@ namespace CANopenDotNET
             // A shut-down instance has freed its clients already.
             if ((m_wClientIndex != 0xFFFF) && !IsDisposed)
             {
-                Module1.SdocUndefineClient(m_Instance.GetInstancePtr()->m_pSdocInstance, m_wClientIndex);
+                NativeMethods.SdocUndefineClient(m_Instance.GetInstancePtr()->m_pSdocInstance, m_wClientIndex);
             }
             m_wClientIndex = 0xFFFF;
             if (m_gchObject.IsAllocated)

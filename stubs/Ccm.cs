@@ -9,7 +9,7 @@ using System;
 using System.Runtime.InteropServices;
 using CANopenDotNET;
 
-partial class Module1
+partial class NativeMethods
 {
     /// <summary>
     /// The CCM's instance info of each handle, allocated once and kept for the process.

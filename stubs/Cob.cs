@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using CANopenDotNET;
 
-partial class Module1
+partial class NativeMethods
 {
     internal static unsafe tCopKernel CobDefine(void* p0, tCobParam* p1)
     {

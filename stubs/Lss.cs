@@ -8,7 +8,7 @@
 using System;
 using CANopenDotNET;
 
-partial class Module1
+partial class NativeMethods
 {
     internal static unsafe tCopKernel LssmSwitchModeGlobal(void* p0, UInt32 p1)
     {

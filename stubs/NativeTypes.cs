@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native CANopen stack's types (host code, not this project's): the structures,
- * codes and callback shapes that src/Module1.cs and the wrapper classes name. A field exists only
+ * codes and callback shapes that src/NativeMethods.cs and the wrapper classes name. A field exists only
  * where the wrapper or the stand-in uses it; the other types stay empty.
  */
 using System;
@@ -173,7 +173,7 @@ internal unsafe delegate tCopKernel tCcmEmccEventCallback(byte InstanceHandle, b
 internal unsafe delegate tCopKernel tCobCallback(byte InstanceHandle, tCobParam* pCobParam, uint Event_p);
 internal unsafe delegate void tSdocCbFinished(byte InstanceHandle, _tagSdocCbFinishParam* pParamList_p);
 
-// Native types that Module1 names and nothing here reads.
+// Native types that NativeMethods names and nothing here reads.
 internal struct HWND__ { }
 internal struct _RTL_CRITICAL_SECTION { }
 internal struct _SECURITY_ATTRIBUTES { }

@@ -11,7 +11,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using CANopenDotNET;
 
-partial class Module1
+partial class NativeMethods
 {
     internal static unsafe tCopKernel ObdReadEntry(void* p0, UInt16 p1, Byte p2, void* p3, UInt32* p4)
     {

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using CANopenDotNET;
 
-partial class Module1
+partial class NativeMethods
 {
     internal static unsafe tCopKernel SdocDefineClient(void* p0, _tagSdocParam* p1)
     {

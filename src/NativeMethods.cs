@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
-partial class Module1
+partial class NativeMethods
 {
     [DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -538,7 +538,7 @@ partial class Module1
 
     internal static void TgtOsSleep(UInt32 DelayTime_p)
     {
-        Module1.Sleep(DelayTime_p / 10U);
+        Sleep(DelayTime_p / 10U);
     }
 
     internal static Int32 TgtOsSetCanFileDescriptor(Byte InstanceHandle_p, Int32 hCanFileDesc_p)
@@ -556,7 +556,7 @@ partial class Module1
         if (Timeout_p != UInt32.MaxValue) {
             dwWaitTime = Timeout_p / 10U;
         }
-        return Module1.WaitForMultipleObjects(dwCount_p, pEventObj_p, 0, dwWaitTime);
+        return WaitForMultipleObjects(dwCount_p, pEventObj_p, 0, dwWaitTime);
     }
 
 }
