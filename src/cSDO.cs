@@ -497,37 +497,37 @@ namespace CANopenDotNET
             /// Each name gives one 32-bit abort code as an int constant, so it can serve directly
             /// as a case label against the int codes that End methods return and events carry.
             /// </summary>
-            public const int Successful = unchecked((int)0x00000000);
-            public const int ToggleBitError = unchecked((int)0x05030000);
-            public const int TimeOut = unchecked((int)0x05040000);
-            public const int UnknownCommandSpecifier = unchecked((int)0x05040001);
-            public const int InvalidBlockSize = unchecked((int)0x05040002);
-            public const int InvalidSequenceNumber = unchecked((int)0x05040003);
-            public const int CrcError = unchecked((int)0x05040004);
-            public const int OutOfMemory = unchecked((int)0x05040005);
-            public const int UnsupportedAccess = unchecked((int)0x06010000);
-            public const int ReadToWriteOnlyObject = unchecked((int)0x06010001);
-            public const int WriteToReadOnlyObject = unchecked((int)0x06010002);
-            public const int ObjectNotExisting = unchecked((int)0x06020000);
-            public const int ObjectNotMappable = unchecked((int)0x06040041);
-            public const int PdoLengthExceeded = unchecked((int)0x06040042);
-            public const int GenParamIncompatibility = unchecked((int)0x06040043);
-            public const int GenInternalIncompatibility = unchecked((int)0x06040047);
-            public const int AccessFailedDueHwError = unchecked((int)0x06060000);
-            public const int DataTypeLengthNotMatch = unchecked((int)0x06070010);
-            public const int DataTypeLengthTooHigh = unchecked((int)0x06070012);
-            public const int DataTypeLengthTooLow = unchecked((int)0x06070013);
-            public const int SubIndexNotExisting = unchecked((int)0x06090011);
-            public const int ValueRangeExceeded = unchecked((int)0x06090030);
-            public const int ValueRangeTooHigh = unchecked((int)0x06090031);
-            public const int ValueRangeTooLow = unchecked((int)0x06090032);
-            public const int MaxValueLessMinValue = unchecked((int)0x06090036);
-            public const int ResourceNotAvailable = unchecked((int)0x060A0023);
-            public const int GeneralError = unchecked((int)0x08000000);
-            public const int DataNotTransferredOrStored = unchecked((int)0x08000020);
-            public const int DataNotTransferredDueLocalControl = unchecked((int)0x08000021);
-            public const int DataNotTransferredDueDeviceState = unchecked((int)0x08000022);
-            public const int ObjectDictionaryNotExisting = unchecked((int)0x08000023);
+            public const int Successful = 0x00000000;
+            public const int ToggleBitError = 0x05030000;
+            public const int TimeOut = 0x05040000;
+            public const int UnknownCommandSpecifier = 0x05040001;
+            public const int InvalidBlockSize = 0x05040002;
+            public const int InvalidSequenceNumber = 0x05040003;
+            public const int CrcError = 0x05040004;
+            public const int OutOfMemory = 0x05040005;
+            public const int UnsupportedAccess = 0x06010000;
+            public const int ReadToWriteOnlyObject = 0x06010001;
+            public const int WriteToReadOnlyObject = 0x06010002;
+            public const int ObjectNotExisting = 0x06020000;
+            public const int ObjectNotMappable = 0x06040041;
+            public const int PdoLengthExceeded = 0x06040042;
+            public const int GenParamIncompatibility = 0x06040043;
+            public const int GenInternalIncompatibility = 0x06040047;
+            public const int AccessFailedDueHwError = 0x06060000;
+            public const int DataTypeLengthNotMatch = 0x06070010;
+            public const int DataTypeLengthTooHigh = 0x06070012;
+            public const int DataTypeLengthTooLow = 0x06070013;
+            public const int SubIndexNotExisting = 0x06090011;
+            public const int ValueRangeExceeded = 0x06090030;
+            public const int ValueRangeTooHigh = 0x06090031;
+            public const int ValueRangeTooLow = 0x06090032;
+            public const int MaxValueLessMinValue = 0x06090036;
+            public const int ResourceNotAvailable = 0x060A0023;
+            public const int GeneralError = 0x08000000;
+            public const int DataNotTransferredOrStored = 0x08000020;
+            public const int DataNotTransferredDueLocalControl = 0x08000021;
+            public const int DataNotTransferredDueDeviceState = 0x08000022;
+            public const int ObjectDictionaryNotExisting = 0x08000023;
             /// <summary>
             /// Maps a code to a fixed English message through the switch; for example, TimeOut
             /// gives "Timeout occurred/ node not found". A code not listed falls to the default
