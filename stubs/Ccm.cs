@@ -112,25 +112,25 @@ partial class NativeMethods
         return 1;
     }
 
-    internal static unsafe Byte ObdGetNodeState(void* p0)
+    internal static unsafe Byte ObdGetNodeState(void* pObdInstance_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pObdInstance_p);
             return (Node != null) ? Node.m_bState : (byte)0;
         }
     }
 
-    internal static unsafe tCopKernel NmtmGetSlaveInfo(void* p0, Byte p1, tNmtmSlaveInfo* p2)
+    internal static unsafe tCopKernel NmtmGetSlaveInfo(void* pNmtmInstance_p, Byte bNodeId_p, tNmtmSlaveInfo* pSlaveInfo_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pNmtmInstance_p);
             if (Node == null)
             {
                 return tCopKernel.kCopIllegalInstance;
             }
-            p2->m_bNodeState = Node.m_abSlaveState[p1 & 0x7F];
+            pSlaveInfo_p->m_bNodeState = Node.m_abSlaveState[bNodeId_p & 0x7F];
             return tCopKernel.kCopSuccessful;
         }
     }

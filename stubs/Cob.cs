@@ -11,12 +11,12 @@ using CANopenDotNET;
 
 partial class NativeMethods
 {
-    internal static unsafe tCopKernel CobDefine(void* p0, tCobParam* p1)
+    internal static unsafe tCopKernel CobDefine(void* pCobInstance_p, tCobParam* pCobParam_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
-            int wCanId = (int)(p1->m_dwCanId & 0x7FF);
+            StackNode Node = StackNode.Of(pCobInstance_p);
+            int wCanId = (int)(pCobParam_p->m_dwCanId & 0x7FF);
             if (Node == null)
             {
                 return tCopKernel.kCopIllegalInstance;
@@ -31,21 +31,21 @@ partial class NativeMethods
             {
                 return tCopKernel.kCopCobAlreadyExist;
             }
-            Node.m_Cobs[wCanId] = (IntPtr)p1;
+            Node.m_Cobs[wCanId] = (IntPtr)pCobParam_p;
             return tCopKernel.kCopSuccessful;
         }
     }
 
-    internal static unsafe tCopKernel CobUndefine(void* p0, UInt16 p1)
+    internal static unsafe tCopKernel CobUndefine(void* pCobInstance_p, UInt16 wCanId_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pCobInstance_p);
             if (Node == null)
             {
                 return tCopKernel.kCopIllegalInstance;
             }
-            Node.m_Cobs.Remove(p1 & 0x7FF);
+            Node.m_Cobs.Remove(wCanId_p & 0x7FF);
             return tCopKernel.kCopSuccessful;
         }
     }

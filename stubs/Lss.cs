@@ -10,44 +10,44 @@ using CANopenDotNET;
 
 partial class NativeMethods
 {
-    internal static unsafe tCopKernel LssmSwitchModeGlobal(void* p0, UInt32 p1)
+    internal static unsafe tCopKernel LssmSwitchModeGlobal(void* pLssmInstance_p, UInt32 dwMode_p)
     {
-        return StackNode.LssRequest(p0, 0, (byte)tLssCommand.kLssSwitchModeGlobal, (byte)p1);
+        return StackNode.LssRequest(pLssmInstance_p, 0, (byte)tLssCommand.kLssSwitchModeGlobal, (byte)dwMode_p);
     }
 
-    internal static unsafe tCopKernel LssmInquireIdentity(void* p0, Byte p1)
+    internal static unsafe tCopKernel LssmInquireIdentity(void* pLssmInstance_p, Byte bCommand_p)
     {
-        return StackNode.LssRequest(p0, p1, p1);
+        return StackNode.LssRequest(pLssmInstance_p, bCommand_p, bCommand_p);
     }
 
-    internal static unsafe tCopKernel LssmConfigureNodeId(void* p0, Byte p1)
+    internal static unsafe tCopKernel LssmConfigureNodeId(void* pLssmInstance_p, Byte bNodeId_p)
     {
-        return StackNode.LssRequest(p0, (byte)tLssCommand.kLssConfigureNodeId, (byte)tLssCommand.kLssConfigureNodeId, p1);
+        return StackNode.LssRequest(pLssmInstance_p, (byte)tLssCommand.kLssConfigureNodeId, (byte)tLssCommand.kLssConfigureNodeId, bNodeId_p);
     }
 
-    internal static unsafe tCopKernel LssmConfigureBitTiming(void* p0, tLssmBitTiming* p1)
+    internal static unsafe tCopKernel LssmConfigureBitTiming(void* pLssmInstance_p, tLssmBitTiming* pBitTiming_p)
     {
-        return StackNode.LssRequest(p0, (byte)tLssCommand.kLssConfigureBitTiming, (byte)tLssCommand.kLssConfigureBitTiming, p1->m_bTableSelector, p1->m_bTableIndex);
+        return StackNode.LssRequest(pLssmInstance_p, (byte)tLssCommand.kLssConfigureBitTiming, (byte)tLssCommand.kLssConfigureBitTiming, pBitTiming_p->m_bTableSelector, pBitTiming_p->m_bTableIndex);
     }
 
-    internal static unsafe tCopKernel LssmActivateBitTiming(void* p0, UInt16 p1)
+    internal static unsafe tCopKernel LssmActivateBitTiming(void* pLssmInstance_p, UInt16 wSwitchDelay_p)
     {
         // A slave does not answer the activation; the master confirms it after the switch delay.
-        tCopKernel Ret = StackNode.LssRequest(p0, 0, (byte)tLssCommand.kLssActivateBitTiming, (byte)p1, (byte)(p1 >> 8));
+        tCopKernel Ret = StackNode.LssRequest(pLssmInstance_p, 0, (byte)tLssCommand.kLssActivateBitTiming, (byte)wSwitchDelay_p, (byte)(wSwitchDelay_p >> 8));
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pLssmInstance_p);
             if (Ret == tCopKernel.kCopSuccessful)
             {
-                VirtualCanBus.After(p1, delegate { Node.LssConfirm((byte)tLssCommand.kLssActivateBitTiming, tCopKernel.kCopSuccessful, 0); });
+                VirtualCanBus.After(wSwitchDelay_p, delegate { Node.LssConfirm((byte)tLssCommand.kLssActivateBitTiming, tCopKernel.kCopSuccessful, 0); });
             }
         }
         return Ret;
     }
 
-    internal static unsafe tCopKernel LssmStoreConfiguration(void* p0)
+    internal static unsafe tCopKernel LssmStoreConfiguration(void* pLssmInstance_p)
     {
-        return StackNode.LssRequest(p0, (byte)tLssCommand.kLssStoreConfiguration, (byte)tLssCommand.kLssStoreConfiguration);
+        return StackNode.LssRequest(pLssmInstance_p, (byte)tLssCommand.kLssStoreConfiguration, (byte)tLssCommand.kLssStoreConfiguration);
     }
 }
 

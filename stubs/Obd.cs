@@ -13,50 +13,50 @@ using CANopenDotNET;
 
 partial class NativeMethods
 {
-    internal static unsafe tCopKernel ObdReadEntry(void* p0, UInt16 p1, Byte p2, void* p3, UInt32* p4)
+    internal static unsafe tCopKernel ObdReadEntry(void* pObdInstance_p, UInt16 wIndex_p, Byte bSubIndex_p, void* pData_p, UInt32* pdwSize_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pObdInstance_p);
             byte[] abData;
             if (Node == null)
             {
                 return tCopKernel.kCopIllegalInstance;
             }
-            tCopKernel Ret = StackNode.ToKernel(Node.OdRead(p1, p2, out abData));
-            if ((Ret == tCopKernel.kCopSuccessful) && (abData.Length > *p4))
+            tCopKernel Ret = StackNode.ToKernel(Node.OdRead(wIndex_p, bSubIndex_p, out abData));
+            if ((Ret == tCopKernel.kCopSuccessful) && (abData.Length > *pdwSize_p))
             {
                 Ret = tCopKernel.kCopObdValueLengthError;
             }
             if (Ret == tCopKernel.kCopSuccessful)
             {
-                Marshal.Copy(abData, 0, (IntPtr)p3, abData.Length);
-                *p4 = (uint)abData.Length;
+                Marshal.Copy(abData, 0, (IntPtr)pData_p, abData.Length);
+                *pdwSize_p = (uint)abData.Length;
             }
             return Ret;
         }
     }
 
-    internal static unsafe tCopKernel ObdWriteEntry(void* p0, UInt16 p1, Byte p2, void* p3, UInt32 p4)
+    internal static unsafe tCopKernel ObdWriteEntry(void* pObdInstance_p, UInt16 wIndex_p, Byte bSubIndex_p, void* pData_p, UInt32 dwSize_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
-            byte[] abData = new byte[p4];
+            StackNode Node = StackNode.Of(pObdInstance_p);
+            byte[] abData = new byte[dwSize_p];
             if (Node == null)
             {
                 return tCopKernel.kCopIllegalInstance;
             }
-            Marshal.Copy((IntPtr)p3, abData, 0, abData.Length);
-            return StackNode.ToKernel(Node.OdWrite(p1, p2, abData));
+            Marshal.Copy((IntPtr)pData_p, abData, 0, abData.Length);
+            return StackNode.ToKernel(Node.OdWrite(wIndex_p, bSubIndex_p, abData));
         }
     }
 
-    internal static unsafe tCopKernel HbcGetNextFreeConsumer(void* p0, Byte* p1)
+    internal static unsafe tCopKernel HbcGetNextFreeConsumer(void* pHbcInstance_p, Byte* pbSubIndex_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pHbcInstance_p);
             if (Node == null)
             {
                 return tCopKernel.kCopIllegalInstance;
@@ -65,7 +65,7 @@ partial class NativeMethods
             {
                 if ((Node.OdValue(0x1016, bSubIndex) & 0xFFFF) == 0)
                 {
-                    *p1 = bSubIndex;
+                    *pbSubIndex_p = bSubIndex;
                     return tCopKernel.kCopSuccessful;
                 }
             }
@@ -73,20 +73,20 @@ partial class NativeMethods
         }
     }
 
-    internal static unsafe tCopKernel HbcGetNodeState(void* p0, Byte p1, Byte* p2)
+    internal static unsafe tCopKernel HbcGetNodeState(void* pHbcInstance_p, Byte bNodeId_p, Byte* pbNodeState_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pHbcInstance_p);
             if (Node == null)
             {
                 return tCopKernel.kCopIllegalInstance;
             }
             for (byte bSubIndex = 1; bSubIndex <= 8; bSubIndex++)
             {
-                if (((Node.OdValue(0x1016, bSubIndex) >> 16) & 0xFF) == p1)
+                if (((Node.OdValue(0x1016, bSubIndex) >> 16) & 0xFF) == bNodeId_p)
                 {
-                    *p2 = Node.m_aHeartbeatWatch[bSubIndex].m_bState;
+                    *pbNodeState_p = Node.m_aHeartbeatWatch[bSubIndex].m_bState;
                 }
             }
             return tCopKernel.kCopSuccessful;

@@ -12,73 +12,73 @@ using CANopenDotNET;
 
 partial class NativeMethods
 {
-    internal static unsafe tCopKernel SdocDefineClient(void* p0, _tagSdocParam* p1)
+    internal static unsafe tCopKernel SdocDefineClient(void* pSdocInstance_p, _tagSdocParam* pSdocParam_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pSdocInstance_p);
             if (Node == null)
             {
                 return tCopKernel.kCopIllegalInstance;
             }
             StackNode.SdoClient Client = new StackNode.SdoClient();
-            Client.m_wCobIdRx = (int)(p1->m_dwCobIdRx & 0x7FF);
-            Client.m_bServerNodeId = p1->m_bServerNodeId;
-            Client.m_bRemoteNodeId = p1->m_bRemoteNodeId;
-            Client.m_dwTimeout = p1->m_dwTimeout;
+            Client.m_wCobIdRx = (int)(pSdocParam_p->m_dwCobIdRx & 0x7FF);
+            Client.m_bServerNodeId = pSdocParam_p->m_bServerNodeId;
+            Client.m_bRemoteNodeId = pSdocParam_p->m_bRemoteNodeId;
+            Client.m_dwTimeout = pSdocParam_p->m_dwTimeout;
             if (Node.m_Cobs.ContainsKey(Client.m_wCobIdRx))
             {
                 return tCopKernel.kCopCobAlreadyExist;
             }
-            if (Node.m_SdoClients.ContainsKey(p1->m_wSdocIndex))
+            if (Node.m_SdoClients.ContainsKey(pSdocParam_p->m_wSdocIndex))
             {
                 return tCopKernel.kCopSdocEntryAlreadyDefined;
             }
             Node.m_Cobs[Client.m_wCobIdRx] = IntPtr.Zero;
-            Node.m_SdoClients[p1->m_wSdocIndex] = Client;
+            Node.m_SdoClients[pSdocParam_p->m_wSdocIndex] = Client;
             return tCopKernel.kCopSuccessful;
         }
     }
 
-    internal static unsafe tCopKernel SdocUndefineClient(void* p0, UInt16 p1)
+    internal static unsafe tCopKernel SdocUndefineClient(void* pSdocInstance_p, UInt16 wSdocIndex_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pSdocInstance_p);
             StackNode.SdoClient Client;
-            if ((Node == null) || !Node.m_SdoClients.TryGetValue(p1, out Client))
+            if ((Node == null) || !Node.m_SdoClients.TryGetValue(wSdocIndex_p, out Client))
             {
                 return tCopKernel.kCopSdocClientNotExist;
             }
             // A transfer still running ends without a callback.
             Client.m_iTransfer++;
-            Node.m_SdoClients.Remove(p1);
+            Node.m_SdoClients.Remove(wSdocIndex_p);
             Node.m_Cobs.Remove(Client.m_wCobIdRx);
             return tCopKernel.kCopSuccessful;
         }
     }
 
-    internal static unsafe tCopKernel SdocInitTransfer(void* p0, _tagSdocTransferParam* p1)
+    internal static unsafe tCopKernel SdocInitTransfer(void* pSdocInstance_p, _tagSdocTransferParam* pTransferParam_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pSdocInstance_p);
             StackNode.SdoClient Client;
-            tCopKernel Ret = StackNode.StartSdo(Node, p1->m_wSdocIndex, out Client);
+            tCopKernel Ret = StackNode.StartSdo(Node, pTransferParam_p->m_wSdocIndex, out Client);
             if (Ret != tCopKernel.kCopSuccessful)
             {
                 return Ret;
             }
             int iTransfer = Client.m_iTransfer;
-            int wIndex = p1->m_wObjIndex;
-            byte bSubIndex = p1->m_bObjSubIndex;
-            IntPtr pData = (IntPtr)p1->m_pData;
-            int iSize = (int)p1->m_dwDataSize;
-            bool fBlock = (p1->m_bSdoType == (byte)enumSDOType.kBlock) || ((p1->m_bSdoType == (byte)enumSDOType.kAuto) && (iSize > 4));
-            IntPtr fpCbFinished = p1->m_fpCbFinished;
-            uint dwTimeout = p1->m_dwTimeout;
+            int wIndex = pTransferParam_p->m_wObjIndex;
+            byte bSubIndex = pTransferParam_p->m_bObjSubIndex;
+            IntPtr pData = (IntPtr)pTransferParam_p->m_pData;
+            int iSize = (int)pTransferParam_p->m_dwDataSize;
+            bool fBlock = (pTransferParam_p->m_bSdoType == (byte)enumSDOType.kBlock) || ((pTransferParam_p->m_bSdoType == (byte)enumSDOType.kAuto) && (iSize > 4));
+            IntPtr fpCbFinished = pTransferParam_p->m_fpCbFinished;
+            uint dwTimeout = pTransferParam_p->m_dwTimeout;
             byte[] abWrite = null;
-            if (p1->m_fWrite != 0)
+            if (pTransferParam_p->m_fWrite != 0)
             {
                 abWrite = new byte[iSize];
                 Marshal.Copy(pData, abWrite, 0, iSize);
@@ -123,21 +123,21 @@ partial class NativeMethods
         }
     }
 
-    internal static unsafe tCopKernel SdocIndicateNetwork(void* p0, _tagSdocNetworkParam* p1)
+    internal static unsafe tCopKernel SdocIndicateNetwork(void* pSdocInstance_p, _tagSdocNetworkParam* pNetworkParam_p)
     {
         lock (VirtualCanBus.s_Lock)
         {
-            StackNode Node = StackNode.Of(p0);
+            StackNode Node = StackNode.Of(pSdocInstance_p);
             StackNode.SdoClient Client;
-            tCopKernel Ret = StackNode.StartSdo(Node, p1->m_wSdocIndex, out Client);
+            tCopKernel Ret = StackNode.StartSdo(Node, pNetworkParam_p->m_wSdocIndex, out Client);
             if (Ret != tCopKernel.kCopSuccessful)
             {
                 return Ret;
             }
             int iTransfer = Client.m_iTransfer;
-            byte bRemoteNodeId = p1->m_bRemoteNodeId;
-            IntPtr fpCbFinished = p1->m_fpCbFinished;
-            uint dwTimeout = p1->m_dwTimeout;
+            byte bRemoteNodeId = pNetworkParam_p->m_bRemoteNodeId;
+            IntPtr fpCbFinished = pNetworkParam_p->m_fpCbFinished;
+            uint dwTimeout = pNetworkParam_p->m_dwTimeout;
             VirtualCanBus.Post(delegate
             {
                 if (Client.m_iTransfer != iTransfer)
